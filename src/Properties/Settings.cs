@@ -1,0 +1,16 @@
+namespace Vendor.DriveServiceTool.xline.Properties {
+    /// <summary>
+    /// Settings holder with empty change and save handlers.
+    /// </summary>
+    internal sealed class Settings {
+        
+        public Settings() {
+        }
+        
+        private void SettingChangingEventHandler(object sender, System.Configuration.SettingChangingEventArgs e) {
+        }
+        
+        private void SettingsSavingEventHandler(object sender, System.ComponentModel.CancelEventArgs e) {
+        }
+    }
+}
