@@ -161,6 +161,15 @@ namespace Vendor.DriveServiceTool.xline
 			this.haltTimerGuid_WriteAccess = System.Guid.NewGuid();
 		}
 
+		/// <summary>
+		/// Checks that the port to the drive is still open.
+		/// </summary>
+		public override void Ping()
+		{
+			if (!Online)
+				throw new xLineException(Errors.ChannelOpenFailed, this, portName);
+		}
+
 		public override void Close()
 		{
 			try
@@ -888,7 +897,7 @@ namespace Vendor.DriveServiceTool.xline
 					// Data set -1 with size 1 addresses the messaging slot on the channel itself.
 					// Only a returned count of 1 yields a message.
 					if((com as xLineChannel).ReadParaStream(-1, ParaID_Messages, 0, 1, ref message_ba) == 1)
-					    sMessage = Tools.ConvertByteArrayToString(message_ba);
+					    sMessage = Abstracts.Tools.ConvertByteArrayToString(message_ba);
 				}
 				catch
 				{

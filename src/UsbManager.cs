@@ -3,7 +3,6 @@ using Vendor.DriveServiceTool.Abstracts;
 using Vendor.DriveServiceTool.Interfaces;
 using System.Drawing;
 using System.Windows.Forms;
-using GeneralTools.Resources;
 using System.Resources;
 
 namespace Vendor.DriveServiceTool.xline

@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.Data;
 using System.Resources;
 
-using GeneralRessources;
 using Vendor.DriveServiceTool.Abstracts;
 using Vendor.DriveServiceTool.Interfaces;
 using Vendor.DriveServiceTool.IFrame;

@@ -1,5 +1,4 @@
 using System;
-using Vendor.DriveServiceTool.Resources;
 using Vendor.DriveServiceTool.Interfaces;
 using Vendor.DriveServiceTool.Abstracts;
 

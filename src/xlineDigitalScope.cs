@@ -1,7 +1,6 @@
 using System;
 using Vendor.DriveServiceTool.Abstracts;
 using Vendor.DriveServiceTool.Interfaces;
-using GeneralTools.Resources;
 
 namespace Vendor.DriveServiceTool.xline
 {
