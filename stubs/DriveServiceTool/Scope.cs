@@ -18,12 +18,20 @@ namespace Vendor.DriveServiceTool.Abstracts
 
 		protected void ParameterChangesDetectionDisable()
 		{
-			((ICom)SearchBackward(typeof(ICom))).ParameterChangesDetectionEnabled = false;
+			SetChangesDetection(false);
 		}
 
 		protected void ParameterChangesDetectionEnable()
 		{
-			((ICom)SearchBackward(typeof(ICom))).ParameterChangesDetectionEnabled = true;
+			SetChangesDetection(true);
+		}
+
+		/// <summary>A part not yet in the tree has no channel to switch.</summary>
+		private void SetChangesDetection(bool enabled)
+		{
+			ICom com = SearchBackward(typeof(ICom)) as ICom;
+			if (com != null)
+				com.ParameterChangesDetectionEnabled = enabled;
 		}
 	}
 

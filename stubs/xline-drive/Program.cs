@@ -1,0 +1,324 @@
+// Stand-in for an xLine servo drive: holds one drive's parameter table, read from a data file, and
+// answers the xLine parameter protocol on loopback only.
+//   mono xline-drive.exe ADDRESS DATAFILE
+// listens on ADDRESS:2317 with the TCP framing of UdpChannel. Every answer is computed from the
+// table and the request: identity and values from the table, the self-description (parameters
+// 15 to 19) from the parameters' descriptions, stored writes, and the drive's status codes.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+
+namespace XlineDrive
+{
+	enum DataTypes : byte { U8 = 1, U16, U32, I8, I16, I32, F32, BOOL, STR, CSTRP }
+
+	class Sub
+	{
+		public DataTypes Type;
+		public string Name, Unit, Intro = "";
+		public float Min, Max, Default;
+		public uint Attributes;
+		public byte[] Value;
+
+		public int Size
+		{
+			get
+			{
+				switch (Type)
+				{
+					case DataTypes.U8: case DataTypes.I8: return 1;
+					case DataTypes.U16: case DataTypes.I16: return 2;
+					case DataTypes.STR: case DataTypes.CSTRP: return (int)Max + 1;
+					default: return 4;
+				}
+			}
+		}
+
+		public void SetValue(string text)
+		{
+			CultureInfo c = CultureInfo.InvariantCulture;
+			switch (Type)
+			{
+				case DataTypes.U8: Value = new byte[] { byte.Parse(text, c) }; break;
+				case DataTypes.I8: Value = new byte[] { (byte)sbyte.Parse(text, c) }; break;
+				case DataTypes.U16: Value = BitConverter.GetBytes(ushort.Parse(text, c)); break;
+				case DataTypes.I16: Value = BitConverter.GetBytes(short.Parse(text, c)); break;
+				case DataTypes.U32: case DataTypes.BOOL: Value = BitConverter.GetBytes(uint.Parse(text, c)); break;
+				case DataTypes.I32: Value = BitConverter.GetBytes(int.Parse(text, c)); break;
+				case DataTypes.F32: Value = BitConverter.GetBytes(float.Parse(text, c)); break;
+				default:
+					Value = new byte[Size];
+					Encoding.ASCII.GetBytes(text, 0, Math.Min(text.Length, Size - 1), Value, 0);
+					break;
+			}
+		}
+	}
+
+	class Para
+	{
+		public uint Id, Group, Display, SaveGroups;
+		public byte ReadLevel, WriteLevel;
+		public bool Complex, Interactive;
+		public string Name, Intro;
+		public List<Sub> Subs = new List<Sub>();
+	}
+
+	class Drive
+	{
+		// the drive's status codes
+		public const int NoError = 0x00, WriteProtected = 0x02, IndexError = 0x04, NoParaById = 0x0B;
+		const int NoOneLevel = 5;
+		const int MaxName = 32, MaxString = 253;
+
+		public List<string> SaveGroups = new List<string>();
+		public List<string> Groups = new List<string>();
+		public List<Para> Paras = new List<Para>();
+		uint selectedPara, selectedSubPara, selectedSub;
+
+		/// <summary>
+		/// Reads the data file: "savegroups|a;b", "groups|a;b", then per parameter a line
+		/// P|id|group|name|read level|write level|complex|display attributes|save group mask|interactive|description
+		/// followed by its sub parameter lines
+		/// S|type|name|unit|min|max|default|attributes|value
+		/// A non-complex parameter has one S line whose value holds every index, separated by ';'.
+		/// </summary>
+		public Drive(string file)
+		{
+			Para para = null;
+			foreach (string line in File.ReadAllLines(file))
+			{
+				if (line.Length == 0 || line.StartsWith("#"))
+					continue;
+				string[] f = line.Split('|');
+				CultureInfo c = CultureInfo.InvariantCulture;
+				if (f[0] == "savegroups")
+					SaveGroups.AddRange(f[1].Split(';'));
+				else if (f[0] == "groups")
+					Groups.AddRange(f[1].Split(';'));
+				else if (f[0] == "P")
+				{
+					para = new Para();
+					para.Id = uint.Parse(f[1]);
+					para.Group = uint.Parse(f[2]);
+					para.Name = f[3];
+					para.ReadLevel = byte.Parse(f[4]);
+					para.WriteLevel = byte.Parse(f[5]);
+					para.Complex = f[6] == "1";
+					para.Display = uint.Parse(f[7]);
+					para.SaveGroups = uint.Parse(f[8]);
+					para.Interactive = f[9] == "1";
+					para.Intro = f[10];
+					Paras.Add(para);
+				}
+				else if (f[0] == "S")
+				{
+					string[] values = para.Complex ? new string[] { f[8] } : f[8].Split(';');
+					foreach (string value in values)
+					{
+						Sub sub = new Sub();
+						sub.Type = (DataTypes)Enum.Parse(typeof(DataTypes), f[1]);
+						sub.Name = f[2];
+						sub.Unit = f[3];
+						sub.Min = float.Parse(f[4], c);
+						sub.Max = float.Parse(f[5], c);
+						sub.Default = float.Parse(f[6], c);
+						sub.Attributes = uint.Parse(f[7]);
+						sub.SetValue(value);
+						para.Subs.Add(sub);
+					}
+				}
+			}
+		}
+
+		Para Find(uint id)
+		{
+			foreach (Para para in Paras)
+				if (para.Id == id)
+					return para;
+			return null;
+		}
+
+		static void WriteString(BinaryWriter w, string text, int slot)
+		{
+			byte[] b = new byte[slot];
+			Encoding.ASCII.GetBytes(text, 0, Math.Min(text.Length, slot - 1), b, 0);
+			w.Write(b);
+		}
+
+		/// <summary>Reads count sub parameters from subId on; returns the status and fills data.</summary>
+		public int Read(uint id, uint subId, int count, out byte[] data)
+		{
+			MemoryStream ms = new MemoryStream();
+			BinaryWriter w = new BinaryWriter(ms);
+			data = new byte[0];
+			lock (this)
+			{
+				switch (id)
+				{
+					case 19:
+						w.Write((uint)Paras.Count); w.Write((uint)Groups.Count); w.Write((uint)SaveGroups.Count);
+						break;
+					case 18:
+					case 17:
+						List<string> names = id == 18 ? SaveGroups : Groups;
+						if (subId >= names.Count)
+							return IndexError;
+						WriteString(w, names[(int)subId], MaxString);
+						break;
+					case 15:
+						if (selectedPara >= Paras.Count)
+							return IndexError;
+						Para p = Paras[(int)selectedPara];
+						w.Write(p.Id); w.Write((uint)p.Subs.Count);
+						WriteString(w, p.Name, MaxName); WriteString(w, p.Intro, MaxString);
+						w.Write(p.ReadLevel); w.Write(p.WriteLevel);
+						uint attributes = 0;
+						foreach (Sub s in p.Subs)
+							attributes |= s.Attributes;
+						w.Write(attributes); w.Write(p.Display); w.Write(p.Complex ? 1u : 0u);
+						w.Write(p.Interactive ? 1u : 0u); w.Write(p.Group); w.Write(p.SaveGroups);
+						break;
+					case 16:
+						Para sp = Find(selectedSubPara);
+						if (sp == null || selectedSub >= sp.Subs.Count)
+							return IndexError;
+						Sub sub = sp.Subs[(int)selectedSub];
+						w.Write(sp.Id); w.Write(selectedSub);
+						WriteString(w, sub.Name, MaxString); WriteString(w, sub.Unit, MaxString); WriteString(w, sub.Intro, MaxString);
+						w.Write((byte)sub.Type); WriteString(w, sub.Type.ToString(), MaxString);
+						w.Write(sub.Attributes); w.Write(sub.Min); w.Write(sub.Max); w.Write(sub.Default);
+						WriteString(w, "", MaxString); WriteString(w, "", MaxString); WriteString(w, "", MaxString);
+						break;
+					default:
+						Para para = Find(id);
+						if (para == null)
+							return NoParaById;
+						if (subId + count > para.Subs.Count)
+							return IndexError;
+						for (int i = 0; i < count; i++)
+							w.Write(para.Subs[(int)subId + i].Value);
+						break;
+				}
+			}
+			data = ms.ToArray();
+			return NoError;
+		}
+
+		/// <summary>Stores the payload into the sub parameters from subId on.</summary>
+		public int Write(uint id, uint subId, byte[] payload)
+		{
+			lock (this)
+			{
+				if (id == 15 || id == 16)
+				{
+					uint value = BitConverter.ToUInt32(payload, 0);
+					if (id == 15)
+						selectedPara = value;
+					else if (subId == 0)
+						selectedSubPara = value;
+					else
+						selectedSub = value;
+					return NoError;
+				}
+				Para para = Find(id);
+				if (para == null)
+					return NoParaById;
+				if (para.WriteLevel >= NoOneLevel)
+					return WriteProtected;
+				int pos = 0;
+				for (int i = (int)subId; pos < payload.Length; i++)
+				{
+					if (i >= para.Subs.Count || pos + para.Subs[i].Size > payload.Length)
+						return IndexError;
+					Array.Copy(payload, pos, para.Subs[i].Value, 0, para.Subs[i].Size);
+					pos += para.Subs[i].Size;
+				}
+				return NoError;
+			}
+		}
+	}
+
+	class Program
+	{
+		const uint TcpMagic = 0xA012340A;
+		const int TcpPort = 2317;
+		const int ServiceRead = 1, ServiceWrite = 2;
+
+		static Drive drive;
+
+		static int Main(string[] args)
+		{
+			if (args.Length < 2 || !IPAddress.Parse(args[0]).ToString().StartsWith("127."))
+			{
+				Console.Error.WriteLine("usage: xline-drive LOOPBACK-ADDRESS DATAFILE");
+				return 2;
+			}
+			drive = new Drive(args[1]);
+			TcpListener tcp = new TcpListener(IPAddress.Parse(args[0]), TcpPort);
+			tcp.Start();
+			Console.WriteLine("xLine drive stand-in listening on {0}:{1}", args[0], TcpPort);
+			while (true)
+			{
+				TcpClient client = tcp.AcceptTcpClient();
+				Thread t = new Thread(delegate() { ServeTcp(client); });
+				t.IsBackground = true;
+				t.Start();
+			}
+		}
+
+		/// <summary>
+		/// Request: magic, service, data set, id, sub id, then for a read the count (16 bits), for a
+		/// write the payload (whatever follows the header).
+		/// </summary>
+		static void ServeTcp(TcpClient client)
+		{
+			try
+			{
+				NetworkStream ns = client.GetStream();
+				BinaryReader r = new BinaryReader(ns);
+				while (true)
+				{
+					uint magic = r.ReadUInt32();
+					int service = r.ReadInt32();
+					int dataSet = r.ReadInt32();
+					uint id = r.ReadUInt32();
+					uint subId = r.ReadUInt32();
+					MemoryStream reply = new MemoryStream();
+					BinaryWriter w = new BinaryWriter(reply);
+					w.Write(magic); w.Write(service); w.Write(dataSet); w.Write(id); w.Write(subId);
+					if (magic != TcpMagic)
+						return;
+					if (service == ServiceRead)
+					{
+						int count = r.ReadUInt16();
+						byte[] data;
+						int status = drive.Read(id, subId, count, out data);
+						w.Write((uint)count); w.Write(status); w.Write((uint)data.Length); w.Write(data);
+					}
+					else if (service == ServiceWrite)
+					{
+						for (int wait = 0; client.Available == 0 && wait < 100; wait++)
+							Thread.Sleep(1);
+						byte[] payload = new byte[client.Available];
+						ns.Read(payload, 0, payload.Length);
+						w.Write(drive.Write(id, subId, payload));
+					}
+					byte[] bytes = reply.ToArray();
+					ns.Write(bytes, 0, bytes.Length);
+				}
+			}
+			catch (IOException)
+			{
+			}
+			finally
+			{
+				client.Close();
+			}
+		}
+	}
+}
