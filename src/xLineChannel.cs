@@ -459,7 +459,7 @@ namespace Vendor.DriveServiceTool.xline
               string DV_SwVersion = ReadString(new BinaryReader(new MemoryStream(Reply), System.Text.Encoding.ASCII), 32);
               // The cache file name is <DirTmp>\<device id>_<version string>.PACF.
               // ResetParameterCache must build the same name, or stale caches are never deleted.
-              string cachefile =  BService.Instance.Directories.DirTmp+"\\"+ DeviceId.ToString() +"_" + DV_SwVersion + ".PACF";
+              string cachefile =  BService.Instance.Directories.DirTmp+Path.DirectorySeparatorChar+ DeviceId.ToString() +"_" + DV_SwVersion + ".PACF";
               // The version string comes from the device. The cache is used and written only when
               // the resolved path still lies directly in the temporary directory.
               bool useCacheFile = IsInCacheDirectory(cachefile);
@@ -1362,7 +1362,7 @@ namespace Vendor.DriveServiceTool.xline
         public override void ResetParameterCache(IParaDevice device)
         {
           // try to remove the cache
-          string cachefile =  BService.Instance.Directories.DirTmp+"\\"+ device.DeviceType.ToString() +"_" + device.SwVersionString + ".PACF";
+          string cachefile =  BService.Instance.Directories.DirTmp+Path.DirectorySeparatorChar+ device.DeviceType.ToString() +"_" + device.SwVersionString + ".PACF";
           if (IsInCacheDirectory(cachefile) && System.IO.File.Exists(cachefile))
             System.IO.File.Delete(cachefile);
         }
@@ -1377,7 +1377,7 @@ namespace Vendor.DriveServiceTool.xline
           try
           {
             string fileDir = Path.GetDirectoryName(Path.GetFullPath(cachefile));
-            string tmpDir = Path.GetDirectoryName(Path.GetFullPath(BService.Instance.Directories.DirTmp + "\\" + Path.GetFileName(cachefile)));
+            string tmpDir = Path.GetDirectoryName(Path.GetFullPath(BService.Instance.Directories.DirTmp + Path.DirectorySeparatorChar + Path.GetFileName(cachefile)));
             return String.Equals(fileDir, tmpDir, StringComparison.OrdinalIgnoreCase);
           }
           catch (Exception)
