@@ -112,6 +112,8 @@ namespace Vendor.DriveServiceTool.xline
           {
             InstallBuffer();
             device = new USBIOInterface3Class();
+            receiveDataReady = new AutoResetEvent(false);
+            device.ReadComplete += new USBIOEventHandler(device_ReadComplete);
             Device.OpenDevice(deviceIndex, out Status);
             if (Status != (int)USBIOCOM_ERR_CODES.USBIOCOM_ERROR_SUCCESS)
               throw new Exception(string.Format("Cannot open the USB device: {0}", System.Enum.GetName(typeof(USBIOCOM_ERR_CODES), Status)));

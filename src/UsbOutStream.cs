@@ -204,6 +204,8 @@ namespace Vendor.DriveServiceTool.xline
             // The queue is created before the device is opened so Length and Write find a buffer.
             InstallBuffer();
             device = new USBIOInterface3Class();
+            device.WriteComplete += new USBIOEventHandler(Device_WriteComplete);
+            device.WriteStatusAvailable += new USBIOEventHandler(Device_WriteStatusAvailable);
             Device.OpenDevice(deviceIndex, out Status);
             if (Status != (int)USBIOCOM_ERR_CODES.USBIOCOM_ERROR_SUCCESS)
               throw new Exception(string.Format("Cannot open the USB device: {0}", System.Enum.GetName(typeof(USBIOCOM_ERR_CODES), Status)));
@@ -216,6 +218,12 @@ namespace Vendor.DriveServiceTool.xline
             Device.StartWriting(pauseSize, 5, 5, 0, out Status);
             if (Status != (int)USBIOCOM_ERR_CODES.USBIOCOM_ERROR_SUCCESS)
               throw new Exception(string.Format("Error StartWriting {0}", System.Enum.GetName(typeof(USBIOCOM_ERR_CODES), Status)));
+            WriteStartEvent = new AutoResetEvent(false);
+            WriteContinueEvent = new AutoResetEvent(false);
+            pauseElapsedEvent = new AutoResetEvent(false);
+            WriteThread = new Thread(new ThreadStart(WriteLoop));
+            WriteThread.IsBackground = true;
+            EnableWrite();
             QuitError();
           }
           catch (Exception ex)

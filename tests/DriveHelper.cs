@@ -18,6 +18,7 @@ namespace xline.Tests
 		public static readonly string Dir = AppDomain.CurrentDomain.BaseDirectory;
 		public readonly string Address;
 		public readonly string Work;
+		public const int UsbPort = 2318;
 		private Process process;
 
 		public Drive(string address) : this(address, null, null) { }
@@ -42,8 +43,8 @@ namespace xline.Tests
 
 		public void Start()
 		{
-			ProcessStartInfo info = new ProcessStartInfo("mono", string.Format("\"{0}\" {1} \"{2}\"",
-				Path.Combine(Dir, "xline-drive.exe"), Address, Path.Combine(Work, "drive.txt")));
+			ProcessStartInfo info = new ProcessStartInfo("mono", string.Format("\"{0}\" {1} \"{2}\" {3}",
+				Path.Combine(Dir, "xline-drive.exe"), Address, Path.Combine(Work, "drive.txt"), UsbPort));
 			info.UseShellExecute = false;
 			info.RedirectStandardOutput = true;
 			process = Process.Start(info);

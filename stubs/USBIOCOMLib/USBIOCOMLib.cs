@@ -26,6 +26,7 @@ namespace USBIOCOMLib
 		private const int ReadPipe = 129;
 
 		private static Dictionary<int, TcpClient> connections = new Dictionary<int, TcpClient>();
+		private static Dictionary<int, int> users = new Dictionary<int, int>();
 		private int deviceIndex = -1;
 		private int pipe;
 		private Thread reader;
@@ -82,7 +83,9 @@ namespace USBIOCOMLib
 						return;
 					}
 					connections[index] = client;
+					users[index] = 0;
 				}
+				users[index]++;
 			}
 			deviceIndex = index;
 			status = (int)USBIOCOM_ERR_CODES.USBIOCOM_ERROR_SUCCESS;
@@ -95,10 +98,9 @@ namespace USBIOCOMLib
 				return;
 			lock (connections)
 			{
-				TcpClient client;
-				if (connections.TryGetValue(deviceIndex, out client))
+				if (connections.ContainsKey(deviceIndex) && --users[deviceIndex] == 0)
 				{
-					client.Close();
+					connections[deviceIndex].Close();
 					connections.Remove(deviceIndex);
 				}
 			}

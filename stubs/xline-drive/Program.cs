@@ -1,7 +1,8 @@
 // Stand-in for an xLine servo drive: holds one drive's parameter table, read from a data file, and
 // answers the xLine parameter protocol on loopback only.
-//   mono xline-drive.exe ADDRESS DATAFILE
-// listens on ADDRESS:2317 with the TCP framing of UdpChannel. Every answer is computed from the
+//   mono xline-drive.exe ADDRESS DATAFILE [USBPORT]
+// listens on ADDRESS:2317 with the TCP framing of UdpChannel and, given a USB port, on
+// ADDRESS:USBPORT with the USB framing of UsbChannel and UsbIoChannel (for the USBIO stand-in). Every answer is computed from the
 // table and the request: identity and values from the table, the self-description (parameters
 // 15 to 19) from the parameters' descriptions, stored writes, and the drive's status codes.
 using System;
@@ -12,6 +13,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using Vendor.DriveServiceTool.Abstracts;
 
 namespace XlineDrive
 {
@@ -245,7 +247,7 @@ namespace XlineDrive
 
 	class Program
 	{
-		const uint TcpMagic = 0xA012340A;
+		const uint TcpMagic = 0xA012340A;	// the USB framing's magic word is the same
 		const int TcpPort = 2317;
 		const int ServiceRead = 1, ServiceWrite = 2;
 
@@ -255,19 +257,88 @@ namespace XlineDrive
 		{
 			if (args.Length < 2 || !IPAddress.Parse(args[0]).ToString().StartsWith("127."))
 			{
-				Console.Error.WriteLine("usage: xline-drive LOOPBACK-ADDRESS DATAFILE");
+				Console.Error.WriteLine("usage: xline-drive LOOPBACK-ADDRESS DATAFILE [USBPORT]");
 				return 2;
 			}
 			drive = new Drive(args[1]);
 			TcpListener tcp = new TcpListener(IPAddress.Parse(args[0]), TcpPort);
 			tcp.Start();
+			if (args.Length > 2)
+			{
+				TcpListener usb = new TcpListener(IPAddress.Parse(args[0]), int.Parse(args[2]));
+				usb.Start();
+				Thread u = new Thread(delegate() { Accept(usb, ServeUsb); });
+				u.IsBackground = true;
+				u.Start();
+			}
 			Console.WriteLine("xLine drive stand-in listening on {0}:{1}", args[0], TcpPort);
+			Accept(tcp, ServeTcp);
+			return 0;
+		}
+
+		static void Accept(TcpListener listener, Action<TcpClient> serve)
+		{
 			while (true)
 			{
-				TcpClient client = tcp.AcceptTcpClient();
-				Thread t = new Thread(delegate() { ServeTcp(client); });
+				TcpClient client = listener.AcceptTcpClient();
+				Thread t = new Thread(delegate() { serve(client); });
 				t.IsBackground = true;
 				t.Start();
+			}
+		}
+
+		/// <summary>
+		/// Request: magic, service, content size, CRC-32 of the content, then the content: data set,
+		/// id, sub id and for a read the count (16 bits), for a write the payload. The sender pads
+		/// every request to whole 64-byte packets, so the bytes up to the next magic word are skipped.
+		/// The reply has the same header before its content.
+		/// </summary>
+		static void ServeUsb(TcpClient client)
+		{
+			try
+			{
+				NetworkStream ns = client.GetStream();
+				BinaryReader r = new BinaryReader(ns);
+				uint window = 0;
+				while (true)
+				{
+					window = (window >> 8) | ((uint)r.ReadByte() << 24);
+					if (window != TcpMagic)
+						continue;
+					window = 0;
+					int service = r.ReadInt32();
+					int size = r.ReadInt32();
+					uint crc = r.ReadUInt32();
+					byte[] content = r.ReadBytes(size);
+					if (content.Length != size || Crc32.Build(content) != crc)
+						continue;
+					BinaryReader c = new BinaryReader(new MemoryStream(content));
+					int dataSet = c.ReadInt32();
+					uint id = c.ReadUInt32();
+					uint subId = c.ReadUInt32();
+					MemoryStream reply = new MemoryStream();
+					BinaryWriter w = new BinaryWriter(reply);
+					w.Write(dataSet); w.Write(id); w.Write(subId);
+					if (service == ServiceRead)
+					{
+						int count = c.ReadUInt16();
+						byte[] data;
+						int status = drive.Read(id, subId, count, out data);
+						w.Write((uint)count); w.Write(status); w.Write((uint)data.Length); w.Write(data);
+					}
+					else
+						w.Write(drive.Write(id, subId, c.ReadBytes(size - 12)));
+					byte[] body = reply.ToArray();
+					BinaryWriter o = new BinaryWriter(ns);
+					o.Write(TcpMagic); o.Write(service); o.Write(body.Length); o.Write(Crc32.Build(body)); o.Write(body);
+				}
+			}
+			catch (IOException)
+			{
+			}
+			finally
+			{
+				client.Close();
 			}
 		}
 
