@@ -59,6 +59,15 @@ namespace xline.Tests
 			process.WaitForExit();
 		}
 
+		/// <summary>Starts the drive again with its data changed.</summary>
+		public void Restart(string find, string replace)
+		{
+			Stop();
+			string file = Path.Combine(Work, "drive.txt");
+			File.WriteAllText(file, File.ReadAllText(file).Replace(find, replace));
+			Start();
+		}
+
 		/// <summary>A manager with an open channel to this drive.</summary>
 		public UdpChannel Open()
 		{

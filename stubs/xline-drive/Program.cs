@@ -76,11 +76,13 @@ namespace XlineDrive
 		public const int NoError = 0x00, WriteProtected = 0x02, IndexError = 0x04, NoParaById = 0x0B;
 		const int NoOneLevel = 5;
 		const int MaxName = 32, MaxString = 253;
+		const uint Mailbox = 23;
 
 		public List<string> SaveGroups = new List<string>();
 		public List<string> Groups = new List<string>();
 		public List<Para> Paras = new List<Para>();
 		uint selectedPara, selectedSubPara, selectedSub;
+		Queue<string> messages = new Queue<string>();
 
 		/// <summary>
 		/// Reads the data file: "savegroups|a;b", "groups|a;b", then per parameter a line
@@ -133,8 +135,28 @@ namespace XlineDrive
 						sub.SetValue(value);
 						para.Subs.Add(sub);
 					}
+					if (para.Id == Mailbox)
+						Post(para);
 				}
 			}
+		}
+
+		static string Text(byte[] value)
+		{
+			int end = Array.IndexOf(value, (byte)0);
+			return Encoding.ASCII.GetString(value, 0, end < 0 ? value.Length : end);
+		}
+
+		/// <summary>
+		/// The message mailbox (parameter 23): a written or initial message is queued, every read takes
+		/// the next one, and reads "" when none is left.
+		/// </summary>
+		void Post(Para mailbox)
+		{
+			string text = Text(mailbox.Subs[0].Value);
+			if (text.Length != 0)
+				messages.Enqueue(text);
+			mailbox.Subs[0].SetValue(messages.Count != 0 ? messages.Peek() : "");
 		}
 
 		Para Find(uint id)
@@ -204,6 +226,11 @@ namespace XlineDrive
 							return IndexError;
 						for (int i = 0; i < count; i++)
 							w.Write(para.Subs[(int)subId + i].Value);
+						if (id == Mailbox && messages.Count != 0)
+						{
+							messages.Dequeue();
+							para.Subs[0].SetValue(messages.Count != 0 ? messages.Peek() : "");
+						}
 						break;
 				}
 			}
@@ -240,6 +267,8 @@ namespace XlineDrive
 					Array.Copy(payload, pos, para.Subs[i].Value, 0, para.Subs[i].Size);
 					pos += para.Subs[i].Size;
 				}
+				if (id == Mailbox)
+					Post(para);
 				return NoError;
 			}
 		}
