@@ -262,7 +262,9 @@ namespace Vendor.DriveServiceTool.xline
 				string native = NativeDeviceState;
 				try
 				{
-					return resourceManager.GetString(string.Format("DriveStatus_{0}", native.Replace(' ', '_')));
+					string text = resourceManager.GetString(string.Format("DriveStatus_{0}", native.Replace(' ', '_')));
+					if (text != null)
+						return text;
 				}
 				catch
 				{ }
@@ -1013,7 +1015,9 @@ namespace Vendor.DriveServiceTool.xline
                 {
                     try
                     {
-                        paras.Add(this[0].Parameter(id));
+                        IPara para = this[0].Parameter(id);
+                        if (para != null)
+                            paras.Add(para);
                     }
                     catch
                     { }

@@ -81,6 +81,7 @@ namespace XlineDrive
 		public List<string> SaveGroups = new List<string>();
 		public List<string> Groups = new List<string>();
 		public List<Para> Paras = new List<Para>();
+		List<string[]> errorTexts = new List<string[]>();
 		uint selectedPara, selectedSubPara, selectedSub;
 		Queue<string> messages = new Queue<string>();
 
@@ -104,6 +105,8 @@ namespace XlineDrive
 					SaveGroups.AddRange(f[1].Split(';'));
 				else if (f[0] == "groups")
 					Groups.AddRange(f[1].Split(';'));
+				else if (f[0] == "E")
+					errorTexts.Add(f);
 				else if (f[0] == "P")
 				{
 					para = new Para();
@@ -157,6 +160,35 @@ namespace XlineDrive
 			if (text.Length != 0)
 				messages.Enqueue(text);
 			mailbox.Subs[0].SetValue(messages.Count != 0 ? messages.Peek() : "");
+		}
+
+		/// <summary>
+		/// The error texts: 4101 counts the locations of the error selected by 4100, 4103 holds the
+		/// cause and remedy of the location selected by 4102.
+		/// </summary>
+		void PageErrorTexts(Para para)
+		{
+			string id = BitConverter.ToUInt32(Find(4100).Subs[0].Value, 0).ToString();
+			string location = BitConverter.ToUInt32(Find(4102).Subs[0].Value, 0).ToString();
+			int count = 0;
+			if (para.Id == 4103)
+			{
+				para.Subs[0].SetValue("");
+				para.Subs[1].SetValue("");
+			}
+			foreach (string[] e in errorTexts)
+			{
+				if (e[1] != id)
+					continue;
+				count++;
+				if (para.Id == 4103 && e[2] == location)
+				{
+					para.Subs[0].SetValue(e[3]);
+					para.Subs[1].SetValue(e[4]);
+				}
+			}
+			if (para.Id == 4101)
+				para.Subs[0].SetValue(count.ToString());
 		}
 
 		Para Find(uint id)
@@ -224,6 +256,8 @@ namespace XlineDrive
 							return NoParaById;
 						if (subId + count > para.Subs.Count)
 							return IndexError;
+						if (id == 4101 || id == 4103)
+							PageErrorTexts(para);
 						for (int i = 0; i < count; i++)
 							w.Write(para.Subs[(int)subId + i].Value);
 						if (id == Mailbox && messages.Count != 0)
