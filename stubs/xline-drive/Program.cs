@@ -82,6 +82,7 @@ namespace XlineDrive
 		public List<string> Groups = new List<string>();
 		public List<Para> Paras = new List<Para>();
 		List<string[]> errorTexts = new List<string[]>();
+		List<string[]> records = new List<string[]>();
 		uint selectedPara, selectedSubPara, selectedSub;
 		Queue<string> messages = new Queue<string>();
 
@@ -107,6 +108,8 @@ namespace XlineDrive
 					Groups.AddRange(f[1].Split(';'));
 				else if (f[0] == "E")
 					errorTexts.Add(f);
+				else if (f[0] == "R")
+					records.Add(f);
 				else if (f[0] == "P")
 				{
 					para = new Para();
@@ -191,6 +194,30 @@ namespace XlineDrive
 				para.Subs[0].SetValue(count.ToString());
 		}
 
+		/// <summary>
+		/// The recorder's block (1616): 128 samples of the channel selected by 1615[0], from the block
+		/// selected by 1615[1] on; samples past the record size (1614) are 0.
+		/// </summary>
+		void PageRecord(Para para)
+		{
+			Para address = Find(1615);
+			string channel = BitConverter.ToUInt32(address.Subs[0].Value, 0).ToString();
+			int first = (int)BitConverter.ToUInt32(address.Subs[1].Value, 0) * para.Subs.Count;
+			uint size = BitConverter.ToUInt32(Find(1614).Subs[0].Value, 0);
+			string[] record = records.Find(r => r[1] == channel);
+			for (int z = 0; z < para.Subs.Count; z++)
+			{
+				double value = record == null || first + z >= size ? 0 :
+					double.Parse(record[3], CultureInfo.InvariantCulture) + (first + z) * double.Parse(record[4], CultureInfo.InvariantCulture);
+				if (record != null && record[2] == "F32")
+					para.Subs[z].Value = BitConverter.GetBytes((float)value);
+				else if (record != null && record[2] == "U32")
+					para.Subs[z].Value = BitConverter.GetBytes((uint)value);
+				else
+					para.Subs[z].Value = BitConverter.GetBytes((int)value);
+			}
+		}
+
 		Para Find(uint id)
 		{
 			foreach (Para para in Paras)
@@ -258,6 +285,8 @@ namespace XlineDrive
 							return IndexError;
 						if (id == 4101 || id == 4103)
 							PageErrorTexts(para);
+						if (id == 1616)
+							PageRecord(para);
 						for (int i = 0; i < count; i++)
 							w.Write(para.Subs[(int)subId + i].Value);
 						if (id == Mailbox && messages.Count != 0)
