@@ -53,6 +53,8 @@ namespace XlineExample
 				if (device == null)
 					throw new Exception("No device created");
 				Console.WriteLine("Device: {0} ({1}), vendor {2}, state: {3}", device.TextId, device.SwVersionString, device.DeviceVendor, device.DeviceState);
+				foreach (IParaSet set in device.ParaSets)
+					Console.WriteLine("Parameter set: {0} ({1} parameters)", set.TextId, set.Parameters.Length);
 				foreach (IPara para in device[0].Parameters)
 				{
 					string[] values = new string[para.ChildCount];

@@ -760,7 +760,7 @@ namespace Vendor.DriveServiceTool.xline
 					string key=rs.GetValueNames()[0];
 					string zw="";
 					zw=rs.GetValue(key,zw).ToString();
-					string sp = DriveServiceTool.Abstracts.BService.Instance.Directories.DirDocuments_Project + "\\" + DriveServiceTool.Abstracts.BService.Instance.Project.TextId + ".project";
+					string sp = DriveServiceTool.Abstracts.BService.Instance.Directories.DirDocuments_Project + Path.DirectorySeparatorChar + DriveServiceTool.Abstracts.BService.Instance.Project.TextId + ".project";
 					string r = zw.Replace("%1", sp);
 
 					// Splits the open command on quotes. The first non-blank piece, the
@@ -794,7 +794,7 @@ namespace Vendor.DriveServiceTool.xline
 									if(fi.Exists == false)
 									{
 										// copy from template:
-										FileInfo template = new FileInfo(DriveServiceTool.Abstracts.BService.Instance.Directories.DirFirm + "\\template.project");
+										FileInfo template = new FileInfo(DriveServiceTool.Abstracts.BService.Instance.Directories.DirFirm + Path.DirectorySeparatorChar + "template.project");
 										template.CopyTo(s1);
 									}
 								}

@@ -332,11 +332,12 @@ namespace Vendor.DriveServiceTool.Abstracts
 		public override Type NativeDataType { get { return typeof(double); } }
 	}
 
+	/// <summary>A logical value, 32 bits wide like an unsigned 32 bit value.</summary>
 	[Serializable]
-	public class BSubParaBool : ANumSubPara
+	public class BSubParaBool : BSubParaUInt32
 	{
 		public BSubParaBool(uint id, string textId, bool def) : this(id, textId, false, true, def) { }
-		public BSubParaBool(uint id, string textId, bool min, bool max, bool def) : base(id, textId, ShowTypes.none, "", min ? 1 : 0, max ? 1 : 0, def ? 1 : 0) { }
+		public BSubParaBool(uint id, string textId, bool min, bool max, bool def) : base(id, textId, ShowTypes.none, min ? 1u : 0u, max ? 1u : 0u, def ? 1u : 0u) { }
 		public override Type NativeDataType { get { return typeof(bool); } }
 	}
 
