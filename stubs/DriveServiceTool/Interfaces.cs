@@ -105,7 +105,6 @@ namespace Vendor.DriveServiceTool.Interfaces
 
 	public interface IParaStream
 	{
-		bool Online { get; }
 		void UpdateStream(int subId, int subParaCount, bool rearrange);
 		void FlushPara(int subId, int subParaCount);
 		string ConvertToString();
@@ -214,25 +213,18 @@ namespace Vendor.DriveServiceTool.Interfaces
 
 	public interface IDsChannel : IDmObject
 	{
-		ISignal Signal { get; set; }
-		bool On { get; set; }
-		double[] Stream { get; }
 	}
 
 	public interface IDsTrigger : IDmObject
 	{
-		ISignal Signal { get; set; }
 	}
 
 	public interface IDsControl : IDmObject
 	{
-		void Start();
-		void Stop();
 	}
 
 	public interface IDsTime : IDmObject
 	{
-		double SamplingTime { get; set; }
 		double RecordingTime { get; set; }
 	}
 

@@ -121,10 +121,11 @@ namespace Vendor.DriveServiceTool.Abstracts
 		public DsSignalValueTypes valueType;
 		public string unit;
 		public DsSignalTypes type;
-		private object source;
 
-		public ADsSignal(IParaDevice device) { source = device; }
-		public ADsSignal(ISubPara subPara) { source = subPara; }
+		/// <summary>A signal of the device's recorder.</summary>
+		public ADsSignal(IParaDevice device) { }
+		/// <summary>A parameter signal.</summary>
+		public ADsSignal(ISubPara subPara) { }
 
 		public int Id { get { return id; } }
 		public int SubId { get { return subId; } }
