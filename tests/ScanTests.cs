@@ -1,6 +1,7 @@
 using System;
 using System.Net;
 using System.Threading;
+using Vendor.DriveServiceTool.Abstracts;
 using Vendor.DriveServiceTool.Interfaces;
 using Vendor.DriveServiceTool.xline;
 using Xunit;
@@ -45,7 +46,15 @@ namespace xline.Tests
 		public void AbortScanStopsAScan()
 		{
 			UdpManager manager = new UdpManager();
-			Thread abort = new Thread(delegate() { Thread.Sleep(200); manager.AbortScan(); });
+			BService.Instance.MessageCollection.Clear();
+			// a scan clears the abort flag when it starts: abort once it has started
+			Thread abort = new Thread(delegate()
+			{
+				while (!Array.Exists(BService.Instance.MessageCollection.Messages, m => m.Text.StartsWith("Searching devices")))
+					Thread.Sleep(10);
+				Thread.Sleep(100);
+				manager.AbortScan();
+			});
 			abort.Start();
 			Exception e = Assert.Throws<Exception>(() => manager.Scan(IPAddress.Parse("127.0.0.20"), IPAddress.Parse("127.0.0.200")));
 			Assert.Equal("Scan aborted", e.Message);
