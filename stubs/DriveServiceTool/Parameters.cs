@@ -114,22 +114,28 @@ namespace Vendor.DriveServiceTool.Abstracts
 			}
 		}
 
-		/// <summary>Created by the nearest channel unless one was handed in.</summary>
+		/// <summary>
+		/// Created by the nearest channel, which lays the sub parameters out, unless one was handed
+		/// in (then CheckStreamArrangement lays them out).
+		/// </summary>
 		public IParaStream ParaStream
 		{
 			get
 			{
 				if (paraStream == null)
+				{
 					paraStream = (IParaStream)((ICom)SearchBackward(typeof(ICom))).CreateParaStream(this);
+					Arrange();
+				}
 				return paraStream;
 			}
 		}
 
 		/// <summary>
-		/// Lays the sub parameters out one after the other, each as long as the channel sizes it.
-		/// Fails when the layout is longer than a stream that already holds values.
+		/// Sets each sub parameter's StreamPos, one after the other, each as long as the channel sizes
+		/// it; returns the length of the layout.
 		/// </summary>
-		public void CheckStreamArrangement()
+		private int Arrange()
 		{
 			ACom com = (ACom)SearchBackward(typeof(ACom));
 			int pos = 0;
@@ -138,6 +144,16 @@ namespace Vendor.DriveServiceTool.Abstracts
 				sub.StreamPos = pos;
 				pos += com.GetStreamPositionOffset(sub);
 			}
+			return pos;
+		}
+
+		/// <summary>
+		/// Lays the sub parameters out; fails when the layout is longer than a stream that already
+		/// holds values.
+		/// </summary>
+		public void CheckStreamArrangement()
+		{
+			int pos = Arrange();
 			long length = ((Stream)ParaStream).Length;
 			if (length != 0 && pos > length)
 				throw new Exception(string.Format("Sub parameters of {0} need {1} bytes, its stream holds {2}", this, pos, length));
@@ -146,17 +162,13 @@ namespace Vendor.DriveServiceTool.Abstracts
 		/// <summary>Reads all sub parameters from the drive.</summary>
 		public override void Update()
 		{
-			CheckStreamArrangement();
 			ParaStream.UpdateStream(0, ChildCount, true);
 		}
 
 		/// <summary>Sets the stream from the text of AParaStream.ConvertToString.</summary>
 		public void InitStream(string text)
 		{
-			CheckStreamArrangement();
-			byte[] data = new byte[text.Length / 2];
-			for (int i = 0; i < data.Length; i++)
-				data[i] = Convert.ToByte(text.Substring(2 * i, 2), 16);
+			byte[] data = Tools.ConvertHexStringToByteArray(text);
 			Stream stream = (Stream)ParaStream;
 			stream.SetLength(0);
 			stream.Write(data, 0, data.Length);

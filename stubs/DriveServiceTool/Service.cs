@@ -59,7 +59,7 @@ namespace Vendor.DriveServiceTool.Abstracts
 		{
 			Exception e = error as Exception;
 			IException ie = error as IException;
-			Add(kind, e != null ? e.Message : error.ToString(), ie != null ? ie.AdditionalInfo : (e != null ? e.StackTrace : ""), error.GetType().Name);
+			Add(kind, e != null ? e.Message : error.ToString(), ie != null ? ie.AdditionalInfo : "", error.GetType().Name);
 		}
 
 		public void AddLog(object error) { Add(MessageKinds.Log, error); }

@@ -147,10 +147,10 @@ namespace XlineDrive
 			}
 		}
 
-		static string Text(byte[] value)
+		/// <summary>The 32-bit unsigned value of a sub parameter.</summary>
+		uint Number(uint id, int sub)
 		{
-			int end = Array.IndexOf(value, (byte)0);
-			return Encoding.ASCII.GetString(value, 0, end < 0 ? value.Length : end);
+			return BitConverter.ToUInt32(Find(id).Subs[sub].Value, 0);
 		}
 
 		/// <summary>
@@ -159,7 +159,7 @@ namespace XlineDrive
 		/// </summary>
 		void Post(Para mailbox)
 		{
-			string text = Text(mailbox.Subs[0].Value);
+			string text = Tools.ConvertByteArrayToString(mailbox.Subs[0].Value);
 			if (text.Length != 0)
 				messages.Enqueue(text);
 			mailbox.Subs[0].SetValue(messages.Count != 0 ? messages.Peek() : "");
@@ -171,8 +171,8 @@ namespace XlineDrive
 		/// </summary>
 		void PageErrorTexts(Para para)
 		{
-			string id = BitConverter.ToUInt32(Find(4100).Subs[0].Value, 0).ToString();
-			string location = BitConverter.ToUInt32(Find(4102).Subs[0].Value, 0).ToString();
+			string id = Number(4100, 0).ToString();
+			string location = Number(4102, 0).ToString();
 			int count = 0;
 			if (para.Id == 4103)
 			{
@@ -200,10 +200,9 @@ namespace XlineDrive
 		/// </summary>
 		void PageRecord(Para para)
 		{
-			Para address = Find(1615);
-			string channel = BitConverter.ToUInt32(address.Subs[0].Value, 0).ToString();
-			int first = (int)BitConverter.ToUInt32(address.Subs[1].Value, 0) * para.Subs.Count;
-			uint size = BitConverter.ToUInt32(Find(1614).Subs[0].Value, 0);
+			string channel = Number(1615, 0).ToString();
+			int first = (int)Number(1615, 1) * para.Subs.Count;
+			uint size = Number(1614, 0);
 			string[] record = records.Find(r => r[1] == channel);
 			for (int z = 0; z < para.Subs.Count; z++)
 			{
