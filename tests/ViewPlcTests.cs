@@ -100,6 +100,12 @@ namespace xline.Tests
 				IPara inputs = (IPara)Child(Child(Child(device[1], "Others"), "Device"), "IO_Inputs");
 				Assert.IsType<BSubParaUInt16>(inputs[0]);
 				Assert.Equal(ShowTypes.binary, ((ASubPara)inputs[0]).ShowType);
+
+				// a view layout longer than the shared stream falls back too
+				Assert.Contains(BService.Instance.MessageCollection.Messages,
+					m => m.Kind == MessageKinds.Warning && m.Text == "Unmatching parameter definition in parameter view. Taking native definition");
+				IPara label = (IPara)Child(Child(Child(device[1], "Others"), "Motion"), "MP_Label");
+				Assert.Equal(8, ((ASubPara)label[0]).MaxStringLength);
 			}
 		}
 
