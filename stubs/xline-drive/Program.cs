@@ -367,6 +367,14 @@ namespace XlineDrive
 			return 0;
 		}
 
+		/// <summary>The body of a read's answer, the same in both framings: count, status, length, data.</summary>
+		static void AnswerRead(BinaryWriter w, uint id, uint subId, int count)
+		{
+			byte[] data;
+			int status = drive.Read(id, subId, count, out data);
+			w.Write((uint)count); w.Write(status); w.Write((uint)data.Length); w.Write(data);
+		}
+
 		static void Accept(TcpListener listener, Action<TcpClient> serve)
 		{
 			while (true)
@@ -412,10 +420,7 @@ namespace XlineDrive
 					w.Write(dataSet); w.Write(id); w.Write(subId);
 					if (service == ServiceRead)
 					{
-						int count = c.ReadUInt16();
-						byte[] data;
-						int status = drive.Read(id, subId, count, out data);
-						w.Write((uint)count); w.Write(status); w.Write((uint)data.Length); w.Write(data);
+						AnswerRead(w, id, subId, c.ReadUInt16());
 					}
 					else
 						w.Write(drive.Write(id, subId, c.ReadBytes(size - 12)));
@@ -457,10 +462,7 @@ namespace XlineDrive
 						return;
 					if (service == ServiceRead)
 					{
-						int count = r.ReadUInt16();
-						byte[] data;
-						int status = drive.Read(id, subId, count, out data);
-						w.Write((uint)count); w.Write(status); w.Write((uint)data.Length); w.Write(data);
+						AnswerRead(w, id, subId, r.ReadUInt16());
 					}
 					else if (service == ServiceWrite)
 					{
