@@ -176,7 +176,9 @@ namespace Vendor.DriveServiceTool.xline
 				for(uint i=iLow;i<=iHigh; i++)
 				{
 					Ping ping = new Ping();
-					data.Pings.Add(ping);
+					// Completion handlers of earlier pings remove entries meanwhile.
+					lock(data.Pings)
+						data.Pings.Add(ping);
 					ping.PingCompleted += new PingCompletedEventHandler(ping_PingCompleted);
 					IPAddress target = new IPAddress(swapBytes(BitConverter.GetBytes(i)));
 					((BService)(BService.Instance)).Sleep(5);
@@ -185,7 +187,8 @@ namespace Vendor.DriveServiceTool.xline
 				for(uint i=iLow;i<=iHigh; i++)
 				{
 					Ping ping = new Ping();
-					data.Pings.Add(ping);
+					lock(data.Pings)
+						data.Pings.Add(ping);
 					ping.PingCompleted += new PingCompletedEventHandler(ping_PingCompleted);
 					IPAddress target = new IPAddress(swapBytes(BitConverter.GetBytes(i)));
 					((BService)(BService.Instance)).Sleep(5);
@@ -242,13 +245,13 @@ namespace Vendor.DriveServiceTool.xline
 			}
 			finally
 			{
-				// The lists are copied before cancelling because the completion handlers remove
-				// entries from them.
-				Ping[] pings = new Ping[data.Pings.Count];
+				// The lists are copied under their locks before cancelling because the completion
+				// handlers remove entries from them.
+				Ping[] pings;
 				Monitor.Enter(data.Pings);
 				try
 				{
-					data.Pings.CopyTo(pings);
+					pings = data.Pings.ToArray();
 				}
 				finally
 				{
@@ -256,14 +259,15 @@ namespace Vendor.DriveServiceTool.xline
 				}
 				foreach(Ping ping in pings)
 				{
-					ping.SendAsyncCancel();
+					// A ping whose reply has just arrived is no longer in progress and can't be cancelled.
+					try { ping.SendAsyncCancel(); }catch(InvalidOperationException){}
 				}
 
-				TagBackgroundWorker[] workers = new TagBackgroundWorker[data.Workers.Count];
+				TagBackgroundWorker[] workers;
 				Monitor.Enter(data.Workers);
 				try
 				{   
-					data.Workers.CopyTo(workers);
+					workers = data.Workers.ToArray();
 				}
 				finally
 				{
@@ -272,8 +276,10 @@ namespace Vendor.DriveServiceTool.xline
 				foreach(TagBackgroundWorker worker in workers)
 				{
 					scanNetworkData d = worker.Tag as scanNetworkData;
-					if(d.channel != null)
-						d.channel.AbortScan();
+					// A finishing worker may set its channel to null meanwhile.
+					UdpChannel channel = d.channel;
+					if(channel != null)
+						channel.AbortScan();
 					worker.CancelAsync();
 				}
                 // Cleared again so that an abort raised during this scan does not block the next
@@ -331,7 +337,9 @@ namespace Vendor.DriveServiceTool.xline
 					byte[] ipNew = net.GetIPProperties().UnicastAddresses[0].Address.GetAddressBytes();
 					ipNew[3] = i;
 					Ping ping = new Ping();
-					data.Pings.Add(ping);
+					// Completion handlers of earlier pings remove entries meanwhile.
+					lock(data.Pings)
+						data.Pings.Add(ping);
 					ping.PingCompleted += new PingCompletedEventHandler(ping_PingCompleted);
 					((BService)(BService.Instance)).Sleep(5);
 					ping.SendAsync(new IPAddress(ipNew),data);
@@ -348,7 +356,8 @@ namespace Vendor.DriveServiceTool.xline
 					byte[] ipNew = net.GetIPProperties().UnicastAddresses[0].Address.GetAddressBytes();
 					ipNew[3] = i;
 					Ping ping = new Ping();
-					data.Pings.Add(ping);
+					lock(data.Pings)
+						data.Pings.Add(ping);
 					ping.PingCompleted += new PingCompletedEventHandler(ping_PingCompleted);
 					((BService)(BService.Instance)).Sleep(5);
 					ping.SendAsync(new IPAddress(ipNew),data);
@@ -400,11 +409,11 @@ namespace Vendor.DriveServiceTool.xline
 			}
 			finally
 			{
-				Ping[] pings = new Ping[data.Pings.Count];
+				Ping[] pings;
 				Monitor.Enter(data.Pings);
 				try
 				{
-					data.Pings.CopyTo(pings);
+					pings = data.Pings.ToArray();
 				}
 				finally
 				{
@@ -412,13 +421,14 @@ namespace Vendor.DriveServiceTool.xline
 				}
 				foreach(Ping ping in pings)
 				{
-					ping.SendAsyncCancel();
+					// A ping whose reply has just arrived is no longer in progress and can't be cancelled.
+					try { ping.SendAsyncCancel(); }catch(InvalidOperationException){}
 				}
-				TagBackgroundWorker[] workers = new TagBackgroundWorker[data.Workers.Count];
+				TagBackgroundWorker[] workers;
 				Monitor.Enter(data.Workers);
 				try
 				{   
-					data.Workers.CopyTo(workers);
+					workers = data.Workers.ToArray();
 				}
 				finally
 				{
@@ -427,8 +437,10 @@ namespace Vendor.DriveServiceTool.xline
 				foreach(TagBackgroundWorker worker in workers)
 				{
 					scanNetworkData d = worker.Tag as scanNetworkData;
-					if(d.channel != null)
-						d.channel.AbortScan();
+					// A finishing worker may set its channel to null meanwhile.
+					UdpChannel channel = d.channel;
+					if(channel != null)
+						channel.AbortScan();
 					worker.CancelAsync();
 				}
 				scanAborted = false;
@@ -537,6 +549,9 @@ namespace Vendor.DriveServiceTool.xline
 					worker.WorkerSupportsCancellation = true; 
 					worker.DoWork += new DoWorkEventHandler(worker_DoWork);
 					worker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(worker_RunWorkerCompleted);
+					// The worker gets its data before Scan's cleanup can find it in Workers.
+					data.Ipadr = e.Reply.Address;
+					worker.Tag = data;
 					Monitor.Enter(data.Workers);
 					try
 					{
@@ -546,8 +561,6 @@ namespace Vendor.DriveServiceTool.xline
 					{
 						Monitor.Exit(data.Workers);
 					}
-					data.Ipadr = e.Reply.Address;
-					worker.Tag = data;
 					worker.WorkerSupportsCancellation = true; 
 					worker.RunWorkerAsync(data);
 				}

@@ -55,23 +55,28 @@ namespace Vendor.DriveServiceTool.Abstracts
 		}
 
 		public IDmObject Parent { get { return parent; } }
-		public int ChildCount { get { return children.Count; } }
-		public IDmObject[] Childs { get { return children.ToArray(); } }
-		public IDmObject ChildAt(int index) { return children[index]; }
+		// The module's scan workers add and look up channels from several threads: every use of
+		// the children list holds its lock, and enumerations go over a copy.
+		public int ChildCount { get { lock (children) return children.Count; } }
+		public IDmObject[] Childs { get { lock (children) return children.ToArray(); } }
+		public IDmObject ChildAt(int index) { lock (children) return children[index]; }
 
 		public virtual void Add(IDmObject child)
 		{
 			ADmObject obj = (ADmObject)child;
 			if (obj.parent != null)
-				obj.parent.children.Remove(obj);
+				lock (obj.parent.children)
+					obj.parent.children.Remove(obj);
 			obj.parent = this;
-			children.Add(obj);
+			lock (children)
+				children.Add(obj);
 		}
 
 		public void Remove(IDmObject child)
 		{
-			if (children.Remove(child))
-				((ADmObject)child).parent = null;
+			lock (children)
+				if (children.Remove(child))
+					((ADmObject)child).parent = null;
 		}
 
 		public void Remove(uint childId)
@@ -97,7 +102,7 @@ namespace Vendor.DriveServiceTool.Abstracts
 		/// <summary>The child with this id, or null.</summary>
 		public IDmObject Child(uint childId)
 		{
-			foreach (IDmObject child in children)
+			foreach (IDmObject child in Childs)
 				if (child.Id == childId)
 					return child;
 			return null;
@@ -108,7 +113,7 @@ namespace Vendor.DriveServiceTool.Abstracts
 		{
 			get
 			{
-				foreach (IDmObject child in children)
+				foreach (IDmObject child in Childs)
 					if (child.TextId == childTextId)
 						return child;
 				return null;
@@ -117,15 +122,18 @@ namespace Vendor.DriveServiceTool.Abstracts
 
 		public void ChangeChildToFixedPosition(int position, IDmObject child)
 		{
-			if (!children.Remove(child))
-				throw new ArgumentException("Not a child: " + child.TextId);
-			children.Insert(Math.Max(0, Math.Min(position, children.Count)), child);
+			lock (children)
+			{
+				if (!children.Remove(child))
+					throw new ArgumentException("Not a child: " + child.TextId);
+				children.Insert(Math.Max(0, Math.Min(position, children.Count)), child);
+			}
 		}
 
 		/// <summary>Adds every descendant of the given type to the list, depth first.</summary>
 		public void Search(Type type, ArrayList list)
 		{
-			foreach (ADmObject child in children)
+			foreach (ADmObject child in Childs)
 			{
 				if (type.IsInstanceOfType(child))
 					list.Add(child);
@@ -183,7 +191,7 @@ namespace Vendor.DriveServiceTool.Abstracts
 		{
 			translatedIntroduction = dictionary.Translate(introduction);
 			translatedTextId = dictionary.Translate(textId);
-			foreach (ADmObject child in children)
+			foreach (ADmObject child in Childs)
 				child.Translate(dictionary);
 		}
 
@@ -194,7 +202,7 @@ namespace Vendor.DriveServiceTool.Abstracts
 				new KeyValuePair<string, string>(introduction, Name + " introduction") };
 		}
 
-		public IEnumerator GetEnumerator() { return children.GetEnumerator(); }
+		public IEnumerator GetEnumerator() { return Childs.GetEnumerator(); }
 
 		public override string ToString()
 		{
