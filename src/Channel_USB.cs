@@ -590,7 +590,7 @@ namespace Vendor.DriveServiceTool.xline
 					}
 					else
 					{
-						throw e;
+						throw e2;
 					}
 				}
 				finally
@@ -651,7 +651,9 @@ namespace Vendor.DriveServiceTool.xline
 			IPEndPoint e = ((UdpState)ar.AsyncState).e;
 
 			byte [] data = u.EndReceive(ar, ref e);
-			Messages.Add(System.Text.Encoding.ASCII.GetString (data));
+			// LookUp holds the lock while it logs and clears the list.
+			lock (Messages)
+				Messages.Add(System.Text.Encoding.ASCII.GetString (data));
 
 			UdpState s = new UdpState ();
 			s.e = e;
@@ -682,38 +684,41 @@ namespace Vendor.DriveServiceTool.xline
 
 		public override void LookUp()
 		{
-			foreach(string message in Messages)
+			lock (Messages)
 			{
-				//  ok, messages here:
-				//	check format stf#<Ausgabetext>
-				int idx=message.IndexOf("#");
-				// idx > 0 requires a non-empty prefix. A message beginning with '#' or without one
-				// is logged whole as information.
-				if ((idx) > 0)
+				foreach(string message in Messages)
 				{
-					string para1 = "";
-					string para2 = "";
-
-					try
+					//  ok, messages here:
+					//	check format stf#<Ausgabetext>
+					int idx=message.IndexOf("#");
+					// idx > 0 requires a non-empty prefix. A message beginning with '#' or without one
+					// is logged whole as information.
+					if ((idx) > 0)
 					{
-						para1 = message.Substring(idx + 1);
-						para2 = message.Substring(0, idx);
-					}
-					catch (Exception)
-					{}
+						string para1 = "";
+						string para2 = "";
+
+						try
+						{
+							para1 = message.Substring(idx + 1);
+							para2 = message.Substring(0, idx);
+						}
+						catch (Exception)
+						{}
 					
 	
-					if(para2=="Info") BService.Instance.MessageCollection.AddInformation(para1, ObjectName, end.ToString());
-					else if(para2=="Warning") BService.Instance.MessageCollection.AddWarning(para1, ObjectName, end.ToString());
-					else if(para2=="Error") BService.Instance.MessageCollection.AddError(para1, ObjectName, end.ToString());
-					else if(para2=="FatalError") BService.Instance.MessageCollection.AddError(para1, ObjectName, end.ToString());
+						if(para2=="Info") BService.Instance.MessageCollection.AddInformation(para1, ObjectName, end.ToString());
+						else if(para2=="Warning") BService.Instance.MessageCollection.AddWarning(para1, ObjectName, end.ToString());
+						else if(para2=="Error") BService.Instance.MessageCollection.AddError(para1, ObjectName, end.ToString());
+						else if(para2=="FatalError") BService.Instance.MessageCollection.AddError(para1, ObjectName, end.ToString());
+						else BService.Instance.MessageCollection.AddInformation(message, ObjectName, end.ToString());
+					}
 					else BService.Instance.MessageCollection.AddInformation(message, ObjectName, end.ToString());
 				}
-				else BService.Instance.MessageCollection.AddInformation(message, ObjectName, end.ToString());
+				// Everything collected is removed after it has been logged, so each message is
+				// reported once.
+				Messages.Clear();
 			}
-			// Everything collected is removed after it has been logged, so each message is
-			// reported once.
-			Messages.Clear();
 		}
 	}
 
@@ -736,12 +741,14 @@ namespace Vendor.DriveServiceTool.xline
 			{
 				try
 				{
-					RegistryKey rs = Registry.LocalMachine.OpenSubKey(sPath, false);
-					// Takes the first value under the App Paths key. A missing key makes rs null,
-					// and the catch returns "".
-					string key = rs.GetValueNames()[0];
-					string zw = "";
-					return rs.GetValue(key, zw).ToString();
+					using (RegistryKey rs = Registry.LocalMachine.OpenSubKey(sPath, false))
+					{
+						// Takes the first value under the App Paths key. A missing key makes rs null,
+						// and the catch returns "".
+						string key = rs.GetValueNames()[0];
+						string zw = "";
+						return rs.GetValue(key, zw).ToString();
+					}
 				}
 				catch (Exception)
 				{
@@ -756,10 +763,12 @@ namespace Vendor.DriveServiceTool.xline
 			{
 				try
 				{
-					RegistryKey rs=Registry.ClassesRoot.OpenSubKey(sOpen, false);
-					string key=rs.GetValueNames()[0];
 					string zw="";
-					zw=rs.GetValue(key,zw).ToString();
+					using (RegistryKey rs=Registry.ClassesRoot.OpenSubKey(sOpen, false))
+					{
+						string key=rs.GetValueNames()[0];
+						zw=rs.GetValue(key,zw).ToString();
+					}
 					string sp = DriveServiceTool.Abstracts.BService.Instance.Directories.DirDocuments_Project + Path.DirectorySeparatorChar + DriveServiceTool.Abstracts.BService.Instance.Project.TextId + ".project";
 					string r = zw.Replace("%1", sp);
 

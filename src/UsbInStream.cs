@@ -129,6 +129,9 @@ namespace Vendor.DriveServiceTool.xline
           }
           catch (Exception ex)
           {
+            // Close skips a stream that never came online, so a device opened before the failure
+            // is closed here.
+            if (device != null) device.CloseDevice();
             throw new Exception(string.Format("Error while opening USB device: {0}", ex.Message));
           }
         }
@@ -151,9 +154,9 @@ namespace Vendor.DriveServiceTool.xline
           {
             try
             {
+              // StopReading sets no status, so an earlier driver call's status is cleared first.
+              Status = (int)USBIOCOM_ERR_CODES.USBIOCOM_ERROR_SUCCESS;
               Device.StopReading();
-              // Status holds the value from the last driver call, because StopReading does not set
-              // it here.
               if (Status != (int)USBIOCOM_ERR_CODES.USBIOCOM_ERROR_SUCCESS)
                 throw new Exception(string.Format("Error StopReading: {0}", System.Enum.GetName(typeof(USBIOCOM_ERR_CODES), Status)));
             }

@@ -153,9 +153,9 @@ namespace Vendor.DriveServiceTool.xline
 		{
 			try
 			{
-				// Nothing is closed when either stream is already offline; errors are logged as
-				// warnings, not thrown.
-				if(Online)
+				// Nothing is closed when both streams are already offline; each stream closes only
+				// itself if open. Errors are logged as warnings, not thrown.
+				if(usbInputStream != null && usbOutputStream != null && (usbInputStream.Online || usbOutputStream.Online))
 				{
 					try
 					{
@@ -557,9 +557,9 @@ namespace Vendor.DriveServiceTool.xline
 
 						if(++errorCounter >= ErrorRepeatCount)
 						{
-							// Unlike the read path, the last failure rethrows the original
-							// exception, and the first is logged as a warning.
-							throw e;
+							// As on the read path, the last failure throws the wrapped error;
+							// unlike it, the first is logged as a warning.
+							throw ex;
 						}
 						else
 						{

@@ -45,13 +45,13 @@ namespace Vendor.DriveServiceTool.xline
         if (value == base.Online)
           return;
 
-        // base.Online is set before Close is called, so going offline sees Online false and writes
-        // no release log.
+        // Close runs before base.Online is cleared, so going offline still sees Online and writes
+        // the release log.
+        if (!value)
+          Close();
         base.Online = value;
         if (value)
           BService.Instance.MessageCollection.AddLog("USB interface allocated", this);
-        else
-          Close();
       }
     }
 

@@ -58,8 +58,8 @@ namespace Vendor.DriveServiceTool.xline
 
 
     /// <summary>
-    /// Always sent whole: a short final packet still sends all 64 bytes, with old data after the
-    /// new bytes.
+    /// Always sent whole: a short final packet still sends all 64 bytes, padded with zeros after
+    /// the new bytes.
     /// </summary>
     System.Array buf = Array.CreateInstance(typeof(Byte), pauseSize);
 
@@ -228,6 +228,9 @@ namespace Vendor.DriveServiceTool.xline
           }
           catch (Exception ex)
           {
+            // Close skips a stream that never came online, so a device opened before the failure
+            // is closed here.
+            if (device != null) device.CloseDevice();
             throw new Exception(string.Format("Error while opening USB device: {0}", ex.Message));
           }
         }
@@ -254,9 +257,9 @@ namespace Vendor.DriveServiceTool.xline
             try
             {
               WriteEnabled = false;
+              // StopWriting sets no status, so an earlier driver call's status is cleared first.
+              Status = (int)USBIOCOM_ERR_CODES.USBIOCOM_ERROR_SUCCESS;
               Device.StopWriting();
-              // Status still holds the value from the last driver call, because StopWriting does
-              // not set it here.
               if (Status != (int)USBIOCOM_ERR_CODES.USBIOCOM_ERROR_SUCCESS)
                 throw new Exception(string.Format("Error StopReading: {0}", System.Enum.GetName(typeof(USBIOCOM_ERR_CODES), Status)));
             }
@@ -359,6 +362,8 @@ namespace Vendor.DriveServiceTool.xline
           if (Length < pauseSize)
           {
             maxByteNumber = Convert.ToInt32(Length);
+            // The previous packet's bytes after the new ones are cleared, so none reach the device.
+            Array.Clear(buf, maxByteNumber, pauseSize - maxByteNumber);
             writeAll = false;
             UsbMonitor.OutStr_ThreadSingleBufferAccess++;
 					}

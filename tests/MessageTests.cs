@@ -42,6 +42,26 @@ namespace xline.Tests
 			Assert.Equal("Information:ready;Warning:hot;Error:overcurrent;Error:broken;Information:plain;", Kinds());
 			messages.LookUp();
 			Assert.Equal(5, BService.Instance.MessageCollection.Messages.Length);
+
+			// messages that arrive while LookUp logs are neither lost nor in its way
+			BService.Instance.MessageCollection.Clear();
+			Thread sender = new Thread(delegate()
+			{
+				using (UdpClient drive = new UdpClient())
+					for (int i = 0; i < 200; i++)
+					{
+						byte[] data = Encoding.ASCII.GetBytes("Info#" + i);
+						drive.Send(data, data.Length, "127.0.0.1", 1317);
+						if (i % 5 == 0)
+							Thread.Sleep(1);
+					}
+			});
+			sender.Start();
+			while (sender.IsAlive)
+				messages.LookUp();
+			Thread.Sleep(200);
+			messages.LookUp();
+			Assert.Equal(200, Array.FindAll(BService.Instance.MessageCollection.Messages, m => m.Kind == MessageKinds.Information).Length);
 		}
 
 		static void Post(xLineChannel channel, string text)

@@ -1,4 +1,6 @@
 using System;
+using System.Net;
+using System.Net.Sockets;
 using USBIOCOMLib;
 using Vendor.DriveServiceTool.Abstracts;
 using Vendor.DriveServiceTool.Interfaces;
@@ -54,6 +56,39 @@ namespace xline.Tests
 					channel.Online = false;
 					Environment.SetEnvironmentVariable(USBIOInterface3Class.EndpointVariable, null);
 				}
+			}
+		}
+
+		[Fact]
+		public void ShortLastPacketIsPaddedWithZeros()
+		{
+			TcpListener listener = new TcpListener(IPAddress.Parse("127.0.0.7"), Drive.UsbPort);
+			listener.Start();
+			Environment.SetEnvironmentVariable(USBIOInterface3Class.EndpointVariable, "127.0.0.7:" + Drive.UsbPort);
+			UsbOutStream output = new UsbOutStream(0, new UsbIoMonitor());
+			try
+			{
+				using (TcpClient device = listener.AcceptTcpClient())
+				{
+					byte[] data = new byte[70];
+					for (int i = 0; i < data.Length; i++)
+						data[i] = (byte)(i + 1);
+					output.Write(data, 0, data.Length);
+					output.FlushAll();
+					byte[] received = new byte[128];
+					NetworkStream stream = device.GetStream();
+					stream.ReadTimeout = 5000;
+					for (int n = 0; n < received.Length; )
+						n += stream.Read(received, n, received.Length - n);
+					Assert.Equal(data, new ArraySegment<byte>(received, 0, 70));
+					Assert.Equal(new byte[58], new ArraySegment<byte>(received, 70, 58));
+				}
+			}
+			finally
+			{
+				output.Online = false;
+				listener.Stop();
+				Environment.SetEnvironmentVariable(USBIOInterface3Class.EndpointVariable, null);
 			}
 		}
 
