@@ -240,8 +240,13 @@ namespace Vendor.DriveServiceTool.xline
                 try
                 {
                     // Signal is read again here, so the signal type is looked up from the device
-                    // parameters at the time of the read.
-                    switch (Signal.Type)
+                    // parameters at the time of the read. No signal gives no values.
+                    ISignal signal = Signal;
+                    if (null == signal)
+                    {
+                        return new double[0];
+                    }
+                    switch (signal.Type)
                     {
                         case DsSignalTypes.i61131:
                             throw new Exception("Sorry, feature \"recording of IEC61131 variables\" is actually under construction!");
@@ -251,7 +256,7 @@ namespace Vendor.DriveServiceTool.xline
                         default:
 
                             DsSignalValueTypes valueType;
-                            valueType = Signal.ValueType;
+                            valueType = signal.ValueType;
 
                             int i;
                             // RecordSize is shared by all channels (sub-parameter 0).
@@ -336,7 +341,8 @@ namespace Vendor.DriveServiceTool.xline
                             //special case anouncement of end end
 
 
-                            double[] A = new double[values.Length - 1];
+                            // An empty record gives an empty result.
+                            double[] A = new double[Math.Max(values.Length - 1, 0)];
                             for (int j = 0; j < values.Length - 1; j++)
                             {
                                 // The first recorded sample is dropped, so the result has

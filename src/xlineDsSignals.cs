@@ -259,15 +259,14 @@ namespace Vendor.DriveServiceTool.xline
           {
             uint i;
             // The loop runs over every row of the Id parameter, but the empty-name check ends it
-            // at the first free slot.
-            for (i = 0; i < (uint)this.ValId.ChildCount; i++)
+            // at the first free slot, and it stops at signalCount, the scope rows the arrays hold.
+            for (i = 0; i < (uint)this.ValId.ChildCount && i < this.signalCount; i++)
             {
               if (this.progressScope != null)
               {
                 // Progress runs from 70 toward 100 across the scope signals; with signalCount 40
-                // and i 20 it reports 70 + 20*30/40 = 85. A signalCount of zero makes the division
-                // produce infinity, and Convert.ToInt32 then throws, but only if the loop runs at
-                // all.
+                // and i 20 it reports 70 + 20*30/40 = 85. With a signalCount of zero the loop does
+                // not run, so there is no division by zero.
                 this.progressScope(Convert.ToInt32(Convert.ToDouble(i) * 30.0 / (this.signalCount) + 70), this);
               }
 

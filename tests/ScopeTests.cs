@@ -70,6 +70,7 @@ namespace xline.Tests
 				// no signal matched the second channel's parameters: switched off at creation
 				Assert.Null(status.Signal);
 				Assert.False(status.On);
+				Assert.Empty(status.Stream);
 				status.Signal = scope.Signals.IdToSignal(3, 0, DsSignalTypes.Scope);
 				status.On = true;
 				status.RightAxis = true;
@@ -88,6 +89,27 @@ namespace xline.Tests
 				Assert.Equal(4000000001.0, status.Stream[0]);
 				Assert.Equal(0.5, current.Stream[0]);
 				Assert.Equal(149.5, current.Stream[298]);
+			}
+		}
+
+		[Fact]
+		public void RecorderWithoutSignalsOrSamples()
+		{
+			using (Drive drive = new Drive("127.0.0.15", "ValName||0|32|0|0|Speed;Current;Status;Torque;;", "ValName||0|32|0|0|;;;;;"))
+			{
+				drive.Restart("Size||0|65535|0|0|300", "Size||0|65535|0|0|0");
+				IDigitalScope scope = Scope(drive.Device());
+				xlineDsSignals signals = (xlineDsSignals)scope.Signals;
+				List<int> progress = new List<int>();
+				signals.ProgressScopeIdent += delegate(int p, object s) { progress.Add(p); };
+				signals.DetermineSignals();
+				// no scope signal: the parameter signals alone
+				Assert.Equal(70, progress[progress.Count - 1]);
+				Assert.Equal(10, signals.Array.Length);
+
+				xlineDsChannel channel = (xlineDsChannel)scope.Channels[0];
+				channel.Signal = signals.IdToSignal(104, 0, DsSignalTypes.Parameter);
+				Assert.Empty(channel.Stream);
 			}
 		}
 
