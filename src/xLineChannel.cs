@@ -740,6 +740,7 @@ namespace Vendor.DriveServiceTool.xline
                         case (byte)DeviceDataTypes.I8:
                         case (byte)DeviceDataTypes.I16:
                         case (byte)DeviceDataTypes.I32:
+                        case (byte)DeviceDataTypes.BOOL:
                           // interpret as integer
                           default_I = Convert.ToInt32(subDefault);
                           min_I = Convert.ToInt32(subMin);
@@ -891,7 +892,7 @@ namespace Vendor.DriveServiceTool.xline
                     {
                       // Any value read failure aborts the whole scan through the outer catch,
                       // unlike sub description errors.
-                      throw new xLineException(Errors.ParaIdentError, NativePara, e.Message + "->" + (e as IException).AdditionalInfo);
+                      throw new xLineException(Errors.ParaIdentError, NativePara, e.Message + "->" + ((e is IException) ? (e as IException).AdditionalInfo : ""));
                     }
                 }
                 catch (Exception e)
@@ -903,7 +904,7 @@ namespace Vendor.DriveServiceTool.xline
                   else throw new xLineException(Errors.ParaIdentError, this, e.Message + "\nindex = "+ ParaIdx +", guessed id = " + ParaID);
                 }	// catch
               }
-              if (ah != null)
+              if (!silent && ah != null)
                 ah(100, this);
               // The cache is written only for a path inside the temporary directory. If the file
               // check passes under a registering service, write errors propagate to the outer
@@ -1191,7 +1192,7 @@ namespace Vendor.DriveServiceTool.xline
                   }
                   catch (Exception e)
                   {
-                    BService.Instance.ShowException(new xLineException(Errors.ParaIdentError, this, e.Message + "->" + (e as IException).AdditionalInfo), this);
+                    BService.Instance.ShowException(new xLineException(Errors.ParaIdentError, this, e.Message + "->" + ((e is IException) ? (e as IException).AdditionalInfo : "")), this);
                     // use group ID, the parameter was added to this group
                     ((NativeList.Child(GroupID)) as xLineParaGroup).Remove(NewPara.Id);
                     if (!Online)
@@ -2086,7 +2087,7 @@ namespace Vendor.DriveServiceTool.xline
                                 else if (sub is BSubParaUInt8)
                                     subInstance = new BSubParaUInt8(sub.Id, sub.TextId, ShowType, sub.BaseUnit, Convert.ToByte(min), Convert.ToByte(max), Convert.ToByte(defval));
                                 else if (sub is BSubParaUInt16)
-                                    subInstance = new BSubParaUInt16(sub.Id, sub.TextId, ShowType, sub.Unit, Convert.ToUInt16(min), Convert.ToUInt16(max), Convert.ToUInt16(defval));
+                                    subInstance = new BSubParaUInt16(sub.Id, sub.TextId, ShowType, sub.BaseUnit, Convert.ToUInt16(min), Convert.ToUInt16(max), Convert.ToUInt16(defval));
                                 else if (sub is BSubParaUInt32)
                                     subInstance = new BSubParaUInt32(sub.Id, sub.TextId, ShowType, sub.BaseUnit, Convert.ToUInt32(min), Convert.ToUInt32(max), Convert.ToUInt32(defval));
                                 else if (sub is BSubParaFloat)

@@ -98,14 +98,14 @@ namespace Vendor.DriveServiceTool.xline
                         throw new xLineException(Errors.ReadError, para, e.Message);
                 }
             }
+            // Checked after the network read, so the guard covers only the seek and copy into
+            // the stream. It is checked before the try, so a refused call leaves the other call's
+            // flag set.
+            if (used)
+                throw new Exception("Forbidden simultaneously use of functions \"Update\" and \"Flush\" in Stream " + this.GetType().ToString());
+            used = true;
             try
             {
-                // Checked after the network read, so the guard covers only the seek and copy into
-                // the stream.
-                if (used)
-                    throw new Exception("Forbidden simultaneously use of functions \"Update\" and \"Flush\" in Stream " + this.GetType().ToString());
-                used = true;
-
                 // The received bytes are placed at the first requested sub-parameter's offset, so
                 // the reply must match the layout that StreamPos values describe.
                 Seek(((ASubPara)para[Convert.ToUInt32(subId)]).StreamPos, SeekOrigin.Begin);
@@ -122,6 +122,9 @@ namespace Vendor.DriveServiceTool.xline
             // Only this stream's Online is checked here; an offline channel shows up as an
             // exception from WriteParaStream.
             if (!Online) return;
+            // Set only when this call takes the guard, so a refused call leaves the other call's
+            // flag set.
+            bool guarded = false;
             try
             {
                 BinaryReader br = new BinaryReader(this);
@@ -132,7 +135,7 @@ namespace Vendor.DriveServiceTool.xline
                 
                 if (used)
                     throw new Exception("Forbidden simultaneously use of functions \"Update\" and \"Flush\" in Stream " + this.GetType().ToString());
-                used = true;
+                used = guarded = true;
 
                 Seek(((ASubPara)para[Convert.ToUInt32(subId)]).StreamPos, SeekOrigin.Begin);
 
@@ -184,7 +187,8 @@ namespace Vendor.DriveServiceTool.xline
             }
             finally
             {
-                used = false;
+                if (guarded)
+                    used = false;
             }
         }
     }

@@ -48,6 +48,7 @@ namespace xline.Tests
 				Assert.IsType<BSubParaInt32>(motor[5]);
 				Assert.IsType<BSubParaFloat>(motor[6]);
 				Assert.IsType<BSubParaBool>(motor[7]);
+				Assert.Equal(1.0, ((ASubPara)motor[7]).DefaultAsDouble);
 				Assert.IsType<BSubParaString>(device[0].Parameter(102)[0]);
 				Assert.IsType<BSubParaString>(device[0].Parameter(103)[0]);
 				Assert.Equal(-1000.0, motor[4].Min);
@@ -85,6 +86,7 @@ namespace xline.Tests
 				xLineDevice device = drive.Device();
 				Assert.Equal("MP_CachedComment", device[0].Parameter(103).TextId);
 				Assert.Equal("first profile", device[0].Parameter(103)[0].DirectAsString);
+				Assert.Equal(1.0, ((ASubPara)device[0].Parameter(100)[7]).DefaultAsDouble);
 
 				((xLineChannel)device.Parent).ResetParameterCache(device);
 				Assert.False(File.Exists(cache));
