@@ -51,7 +51,16 @@ namespace Vendor.DriveServiceTool.xline
             // is attempted.
             Ping();
             client = new TcpClient();
-            client.Connect(TextId, Port);
+            try
+            {
+                client.Connect(TextId, Port);
+            }
+            catch
+            {
+                // Close skips a client without a stream, so a failed connect releases it here.
+                client.Close();
+                throw;
+            }
             netStream = client.GetStream();
             // Blocking reads and writes on the stream fail after TIMEOUT milliseconds.
             netStream.ReadTimeout = TIMEOUT;
@@ -71,9 +80,9 @@ namespace Vendor.DriveServiceTool.xline
         }
         private void singlePing()
         {
-            Ping Ping = new Ping();
-
-            PingReply answer = Ping.Send(IPAddress.Parse(TextId));
+            PingReply answer;
+            using (Ping Ping = new Ping())
+                answer = Ping.Send(IPAddress.Parse(TextId));
 
             if (answer.Status != IPStatus.Success)
             {
@@ -223,7 +232,8 @@ namespace Vendor.DriveServiceTool.xline
                             deviceName = new string(c, 0, i);
                         }
                     }
-                    return deviceName;
+                    // A name that could not be read leaves the base DeviceInfo.
+                    return deviceName != null ? deviceName : base.DeviceInfo;
                 }
                 catch (Exception)
                 {

@@ -573,6 +573,8 @@ namespace Vendor.DriveServiceTool.xline
 				try
 				{
 					data.Pings.Remove(sender as Ping);
+					// A completed or cancelled ping is not used again.
+					(sender as Ping).Dispose();
 					if(data.Pings.Count == 0)
 					{
 						data.WaitPing.Set();
