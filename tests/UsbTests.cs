@@ -78,8 +78,9 @@ namespace xline.Tests
 					byte[] received = new byte[128];
 					NetworkStream stream = device.GetStream();
 					stream.ReadTimeout = 5000;
-					for (int n = 0; n < received.Length; )
-						n += stream.Read(received, n, received.Length - n);
+					// a connection closed early ends the loop instead of spinning on empty reads
+					for (int n = 0, r = 1; n < received.Length && r > 0; n += r)
+						r = stream.Read(received, n, received.Length - n);
 					Assert.Equal(data, new ArraySegment<byte>(received, 0, 70));
 					Assert.Equal(new byte[58], new ArraySegment<byte>(received, 70, 58));
 				}
