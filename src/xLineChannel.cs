@@ -45,22 +45,22 @@ namespace Vendor.DriveServiceTool.xline
         /// Backing delegates for the events below. Add and remove lock on this instance so that
         /// concurrent subscriptions do not lose handlers.
         /// </summary>
-        private StartSequence ag;
-        private ProgressSequence ah;
-        private EndSequence ai;
-        private DeviceHandler aj;
+        private StartSequence startCreate;
+        private ProgressSequence progressCreate;
+        private EndSequence endCreate;
+        private DeviceHandler deviceChanged;
 
         public override event StartSequence StartCreate
         {
             add
             {
                 lock (this)
-                    ag += value;
+                    startCreate += value;
             }
             remove
             {
                 lock (this)
-                    ag -= value;
+                    startCreate -= value;
             }
         }
 
@@ -69,12 +69,12 @@ namespace Vendor.DriveServiceTool.xline
             add
             {
                 lock (this)
-                    ah += value;
+                    progressCreate += value;
             }
             remove
             {
                 lock (this)
-                    ah -= value;
+                    progressCreate -= value;
             }
         }
 
@@ -83,12 +83,12 @@ namespace Vendor.DriveServiceTool.xline
             add
             {
                 lock (this)
-                    ai += value;
+                    endCreate += value;
             }
             remove
             {
                 lock (this)
-                    ai -= value;
+                    endCreate -= value;
             }
         }
 
@@ -97,12 +97,12 @@ namespace Vendor.DriveServiceTool.xline
             add
             {
                 lock (this)
-                    aj += value;
+                    deviceChanged += value;
             }
             remove
             {
                 lock (this)
-                    aj -= value;
+                    deviceChanged -= value;
             }
         }
 
@@ -112,13 +112,13 @@ namespace Vendor.DriveServiceTool.xline
         /// </summary>
         public override void CheckEvents()
         {
-            if (ag != null)
+            if (startCreate != null)
                 BService.Instance.MessageCollection.AddWarning("Event StartCreate active", this);
-            if (ah != null)
+            if (progressCreate != null)
                 BService.Instance.MessageCollection.AddWarning("Event ProgressCreate active", this);
-            if (ai != null)
+            if (endCreate != null)
                 BService.Instance.MessageCollection.AddWarning("Event EndCreate active", this);
-            if (aj != null)
+            if (deviceChanged != null)
                 BService.Instance.MessageCollection.AddWarning("Event DeviceChanged active", this);
 
             base.CheckEvents();
@@ -292,8 +292,8 @@ namespace Vendor.DriveServiceTool.xline
             // Start and end notifications are raised only when not silent. The end notification
             // sits in a finally, so it fires even when creation fails or returns null.
             IWaitMessage wait = null;
-            if (!silent && ag != null)
-                ag(this);
+            if (!silent && startCreate != null)
+                startCreate(this);
             xLineDevice ParaDevice = null;
             try
             {
@@ -378,8 +378,8 @@ namespace Vendor.DriveServiceTool.xline
             }
             finally
             {
-              if (!silent && ai != null)
-                ai(this);
+              if (!silent && endCreate != null)
+                endCreate(this);
             }
         }
 
@@ -503,8 +503,8 @@ namespace Vendor.DriveServiceTool.xline
               {
                 wait = BService.Instance.WaitMessage;
                 wait.ShowMessage(Resource1.ScanningList + " " + DeviceName);
-                if (ah != null)
-                  ah(0, this);
+                if (progressCreate != null)
+                  progressCreate(0, this);
               }
               // The integer division keeps the thousands, so id 20017 gives type code 20. Only
               // code 20 gets a named code.
@@ -584,8 +584,8 @@ namespace Vendor.DriveServiceTool.xline
                 uint ParaID = 0;
                 try
                 {
-                  if (!silent && ah != null)
-                    ah(Convert.ToInt32((ParaIdx * 100) / ParaCount), this);
+                  if (!silent && progressCreate != null)
+                    progressCreate(Convert.ToInt32((ParaIdx * 100) / ParaCount), this);
                   // Read the device parameter description
                   WriteParaStream(-1, (uint)PN_xLine.PN_PARA_DSC_Para, 0, BitConverter.GetBytes(ParaIdx));
                   // Reads the description of the parameter selected above. Fields are taken in
@@ -904,8 +904,8 @@ namespace Vendor.DriveServiceTool.xline
                   else throw new xLineException(Errors.ParaIdentError, this, e.Message + "\nindex = "+ ParaIdx +", guessed id = " + ParaID);
                 }	// catch
               }
-              if (!silent && ah != null)
-                ah(100, this);
+              if (!silent && progressCreate != null)
+                progressCreate(100, this);
               // The cache is written only for a path inside the temporary directory. If the file
               // check passes under a registering service, write errors propagate to the outer
               // catch. Otherwise they are only shown, and the device is still returned.
@@ -964,8 +964,8 @@ namespace Vendor.DriveServiceTool.xline
             {
               wait = BService.Instance.WaitMessage;
               wait.ShowMessage(Resource1.CheckingList + " " + DeviceName);
-              if (ah != null)
-                ah(0, this);
+              if (progressCreate != null)
+                progressCreate(0, this);
             }
             // The cache is expected to hold exactly one device row, with one group row and one
             // save group row under it.
@@ -1023,8 +1023,8 @@ namespace Vendor.DriveServiceTool.xline
               uint ParaID = 0;
               try
               {
-                if (!silent && ah != null)
-                  ah(Convert.ToInt32((ParaIdx * 100) / ParaCount), this);
+                if (!silent && progressCreate != null)
+                  progressCreate(Convert.ToInt32((ParaIdx * 100) / ParaCount), this);
                 ParaID = TB_ParameterRows[ParaIdx].Id;
                 uint ParaSubCount = TB_ParameterRows[ParaIdx].SubCount;
                 string ParaName = TB_ParameterRows[ParaIdx].Name;
@@ -1207,8 +1207,8 @@ namespace Vendor.DriveServiceTool.xline
                   BService.Instance.ShowException(new xLineException(Errors.ParaIdentError, this, e.Message + "\nindex = "+ ParaIdx +", guessed id = " + ParaID), this);
               }
             }	// for
-            if (!silent && ah != null)
-              ah(100, this);
+            if (!silent && progressCreate != null)
+              progressCreate(100, this);
             DigitalScope.SetDevice(NewParaDevice);
             return NewParaDevice;
           }
@@ -1281,8 +1281,8 @@ namespace Vendor.DriveServiceTool.xline
                 // each difference has been logged.
                 if (DeviceId != device.Id || DV_SwVersion != device.SwVersionString || SwVersion != device.SwVersion)
                 {
-                  if (aj != null)
-                    aj(this, device);
+                  if (deviceChanged != null)
+                    deviceChanged(this, device);
                 }
               }
             }
@@ -1629,8 +1629,8 @@ namespace Vendor.DriveServiceTool.xline
         {
             // Resets the abort flag so that an abort from an earlier scan does not stop this view.
             scanAborted = false;
-            if (ah != null)
-                ah(0, this);
+            if (progressCreate != null)
+                progressCreate(0, this);
 
             try
             {
@@ -1676,8 +1676,8 @@ namespace Vendor.DriveServiceTool.xline
                     xLinePara nPara = (xLinePara)para;
                     if (scanAborted) throw new Exception("Scan aborted");
                     xLinePara newParaObject = null;
-                    if (ah != null)
-                        ah(progress++ * 100 / index, this);
+                    if (progressCreate != null)
+                        progressCreate(progress++ * 100 / index, this);
                     // A native parameter can be listed in several view groups. Each match creates
                     // another copy, and newParaObject keeps the last one, which decides whether
                     // the fallback below runs.
