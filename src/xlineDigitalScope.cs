@@ -83,7 +83,7 @@ namespace Vendor.DriveServiceTool.xline
       this.Add(channelsFolder);
 
       // create channels
-      channelCount = (int)(device[0].Parameter(1610)).ChildCount;
+      channelCount = (int)(device[0].Parameter((uint)ScopeParaIds.ChannelWhat)).ChildCount;
       channels = new xlineDsChannel[channelCount];
       for (uint i = 0; i < channelCount; i++)
       {

@@ -167,18 +167,18 @@ namespace Vendor.DriveServiceTool.xline
             signals = Signals;
             // Per-channel parameters are taken at channelIndex. RecordSize, RecChannel, RecBlock
             // and RecData are shared by all channels.
-            ChannelWhat = device[0].Parameter(1610)[channelIndex];
-            ChannelId = device[0].Parameter(1611)[channelIndex];
-            ChannelSubId = device[0].Parameter(1626)[channelIndex];
-            ChannelVal = device[0].Parameter(1623)[channelIndex];
-            yAxis = device[0].Parameter(1629)[channelIndex];
-            RecordSize = device[0].Parameter(1614)[(uint)0];
-            RecChannel = device[0].Parameter(1615)[(uint)0];
+            ChannelWhat = device[0].Parameter((uint)xlineDigitalScope.ScopeParaIds.ChannelWhat)[channelIndex];
+            ChannelId = device[0].Parameter((uint)xlineDigitalScope.ScopeParaIds.ChannelId)[channelIndex];
+            ChannelSubId = device[0].Parameter((uint)xlineDigitalScope.ScopeParaIds.ChannelSubId)[channelIndex];
+            ChannelVal = device[0].Parameter((uint)xlineDigitalScope.ScopeParaIds.ChannelVal)[channelIndex];
+            yAxis = device[0].Parameter((uint)xlineDigitalScope.ScopeParaIds.yAxis)[channelIndex];
+            RecordSize = device[0].Parameter((uint)xlineDigitalScope.ScopeParaIds.RecordSize)[(uint)0];
+            RecChannel = device[0].Parameter((uint)xlineDigitalScope.ScopeParaIds.RecAddress)[(uint)0];
             // Parameter 1615 holds both the record channel (index 0) and the block number (index
             // 1).
-            RecBlock = device[0].Parameter(1615)[(uint)1];
-            RecData = device[0].Parameter(1616);
-            ChannelEn = device[0].Parameter(1628);
+            RecBlock = device[0].Parameter((uint)xlineDigitalScope.ScopeParaIds.RecAddress)[(uint)1];
+            RecData = device[0].Parameter((uint)xlineDigitalScope.ScopeParaIds.RecData);
+            ChannelEn = device[0].Parameter((uint)xlineDigitalScope.ScopeParaIds.ChannelEn);
 
             // A channel whose parameters do not resolve to a known signal is switched off on the
             // device.

@@ -20,8 +20,8 @@ namespace Vendor.DriveServiceTool.xline
         {
             // Sub-parameter 0 of parameters 1612 and 1624 in device index 0; the constructor fails
             // if the device lacks them.
-            paraState = device[0].Parameter(1612)[0];
-            paraControl = device[0].Parameter(1624)[0];
+            paraState = device[0].Parameter((uint)xlineDigitalScope.ScopeParaIds.State)[0];
+            paraControl = device[0].Parameter((uint)xlineDigitalScope.ScopeParaIds.Control)[0];
         }
 
         public override void Start()

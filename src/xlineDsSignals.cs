@@ -48,13 +48,13 @@ namespace Vendor.DriveServiceTool.xline
       : base("Signals")
     {
       this.device = Device;
-      this.ValId = this.device[0].Parameter(1601);
-      this.ValName = this.device[0].Parameter(1602);
-      this.ValType = this.device[0].Parameter(1603);
-      this.ValDescription = this.device[0].Parameter(1604);
-      this.ValUnit = this.device[0].Parameter(1605);
-      this.ValGroup = this.device[0].Parameter(1606);
-      this.ValSubGroup = this.device[0].Parameter(1607);
+      this.ValId = this.device[0].Parameter((uint)xlineDigitalScope.ScopeParaIds.ValID);
+      this.ValName = this.device[0].Parameter((uint)xlineDigitalScope.ScopeParaIds.ValName);
+      this.ValType = this.device[0].Parameter((uint)xlineDigitalScope.ScopeParaIds.ValType);
+      this.ValDescription = this.device[0].Parameter((uint)xlineDigitalScope.ScopeParaIds.ValDescription);
+      this.ValUnit = this.device[0].Parameter((uint)xlineDigitalScope.ScopeParaIds.ValUnit);
+      this.ValGroup = this.device[0].Parameter((uint)xlineDigitalScope.ScopeParaIds.ValGroup);
+      this.ValSubGroup = this.device[0].Parameter((uint)xlineDigitalScope.ScopeParaIds.ValSubGroup);
 
       this.ValName.Update();
       // The ChildCount of the name parameter is the upper bound; the first subparameter with an

@@ -27,8 +27,8 @@ namespace Vendor.DriveServiceTool.xline
     public xlineDsTime(IParaDevice device)
       : base("Time")
     {
-      this.Time = device[0].Parameter(1609);
-      this.ScopeTS = device[0].Parameter(1613);
+      this.Time = device[0].Parameter((uint)xlineDigitalScope.ScopeParaIds.Time);
+      this.ScopeTS = device[0].Parameter((uint)xlineDigitalScope.ScopeParaIds.ScopeTS);
     }
     #endregion
     #region Interface

@@ -22,14 +22,14 @@ namespace Vendor.DriveServiceTool.xline
             : base("Trigger")
         {
             signals = Signals;
-            TrigWhat = device[0].Parameter(1617)[0];
-            TrigId = device[0].Parameter(1618)[0];
-            TrigSubId = device[0].Parameter(1627)[0];
-            TrigMode = device[0].Parameter(1619)[0];
-            TrigLevel = device[0].Parameter(1620)[0];
-            PreTrig = device[0].Parameter(1621)[0];
-            TrigBit = device[0].Parameter(1622)[0];
-            TrigBitEn = device[0].Parameter(1625)[0];
+            TrigWhat = device[0].Parameter((uint)xlineDigitalScope.ScopeParaIds.TrigWhat)[0];
+            TrigId = device[0].Parameter((uint)xlineDigitalScope.ScopeParaIds.TrigID)[0];
+            TrigSubId = device[0].Parameter((uint)xlineDigitalScope.ScopeParaIds.TrigSubId)[0];
+            TrigMode = device[0].Parameter((uint)xlineDigitalScope.ScopeParaIds.TrigMode)[0];
+            TrigLevel = device[0].Parameter((uint)xlineDigitalScope.ScopeParaIds.TrigLevel)[0];
+            PreTrig = device[0].Parameter((uint)xlineDigitalScope.ScopeParaIds.PreTrig)[0];
+            TrigBit = device[0].Parameter((uint)xlineDigitalScope.ScopeParaIds.TrigBit)[0];
+            TrigBitEn = device[0].Parameter((uint)xlineDigitalScope.ScopeParaIds.TrigBitEn)[0];
             // Can be null if the device has no digital scope; PreTriggerTime needs it.
             scope = device.SearchFirst(typeof(IDigitalScope)) as IDigitalScope;
         }
