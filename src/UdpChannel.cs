@@ -121,7 +121,7 @@ namespace Vendor.DriveServiceTool.xline
             
             // Parameter 2, sub 0, read without a data set, holds the device name as bytes that may
             // end with a zero byte.
-            ReadParaStream(-1, 2, 0, 1, ref dat);
+            ReadParaStream(-1, (uint)PN_xLine.PN_DV_DeviceName, 0, 1, ref dat);
             char[] c = new char[dat.Length + 1];
             int i;
             for (i = 0; i < dat.Length; i++)
@@ -218,7 +218,7 @@ namespace Vendor.DriveServiceTool.xline
                     {
                         byte[] dat = null;
                         // The name is used only when the reply's byte count is 1.
-                        if (ReadParaStream(-1, 2, 0, 1, ref dat) == 1)
+                        if (ReadParaStream(-1, (uint)PN_xLine.PN_DV_DeviceName, 0, 1, ref dat) == 1)
                         {
                             char[] c = new char[dat.Length + 1];
                             int i;

@@ -150,7 +150,7 @@ namespace Vendor.DriveServiceTool.xline
 
         public void Scan(IPAddress Lowest, IPAddress Highest)
         {
-            Scan(Lowest, Highest, 255, 120000);
+            Scan(Lowest, Highest, 255, scanNetworkData.DefaultScanTimeout);
         }
 
 		public void Scan(IPAddress Lowest, IPAddress Highest, int Ttl, int Timeout)
@@ -216,7 +216,7 @@ namespace Vendor.DriveServiceTool.xline
 				}
 				// One tick is 100 ns, so Timeout in ms times 10000 gives ticks; the default 120000
 				// ms means a two-minute limit.
-				DateTime dtEnd = DateTime.Now + new System.TimeSpan(Convert.ToInt64(Timeout) * 10000); //timeout*10000->ms
+				DateTime dtEnd = DateTime.Now + new System.TimeSpan(Convert.ToInt64(Timeout) * TimeSpan.TicksPerMillisecond);
 				while(true)
 				{
 					if(scanAborted)
@@ -382,8 +382,8 @@ namespace Vendor.DriveServiceTool.xline
 						Monitor.Exit(data.Workers);
 					}
 				}
-				// Fixed limit of 120000 ms, the same as scanNetworkData.DefaultScanTimeout.
-				DateTime dtEnd = DateTime.Now + new System.TimeSpan(Convert.ToInt64(120000) * 10000); //timeout*10000->ms
+				// The limit is fixed at scanNetworkData.DefaultScanTimeout, 120000 ms.
+				DateTime dtEnd = DateTime.Now + new System.TimeSpan(scanNetworkData.DefaultScanTimeout * TimeSpan.TicksPerMillisecond);
 				while(true)
 				{
 					if(scanAborted)

@@ -122,7 +122,7 @@ namespace Vendor.DriveServiceTool.xline
             Device.Bind(129, out Status);
             if (Status != (int)USBIOCOM_ERR_CODES.USBIOCOM_ERROR_SUCCESS)
               throw new Exception(string.Format("Error Bind {0}", System.Enum.GetName(typeof(USBIOCOM_ERR_CODES), Status)));
-            Device.StartReading(UsbIoBase.SingleBufferSize, 5, 5, out Status);
+            Device.StartReading(UsbIoBase.SingleBufferSize, UsbIoBase.BufferCount, 5, out Status);
             if (Status != (int)USBIOCOM_ERR_CODES.USBIOCOM_ERROR_SUCCESS)
               throw new Exception(string.Format("Error StartReading {0}", System.Enum.GetName(typeof(USBIOCOM_ERR_CODES), Status)));
             QuitError();

@@ -215,7 +215,7 @@ namespace Vendor.DriveServiceTool.xline
             Device.Bind(2, out Status);
             if (Status != (int)USBIOCOM_ERR_CODES.USBIOCOM_ERROR_SUCCESS)
               throw new Exception(string.Format("Error Bind {0}", System.Enum.GetName(typeof(USBIOCOM_ERR_CODES), Status)));
-            Device.StartWriting(pauseSize, 5, 5, 0, out Status);
+            Device.StartWriting(pauseSize, UsbIoBase.BufferCount, 5, 0, out Status);
             if (Status != (int)USBIOCOM_ERR_CODES.USBIOCOM_ERROR_SUCCESS)
               throw new Exception(string.Format("Error StartWriting {0}", System.Enum.GetName(typeof(USBIOCOM_ERR_CODES), Status)));
             WriteStartEvent = new AutoResetEvent(false);

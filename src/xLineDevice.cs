@@ -39,7 +39,7 @@ namespace Vendor.DriveServiceTool.xline
 		{
 			get
 			{
-				return this[0].Parameter(8)[0].DirectAsString;
+				return this[0].Parameter((uint)xLineChannel.PN_xLine.PN_DV_VendorName)[0].DirectAsString;
 			}
 		}
 
@@ -154,11 +154,11 @@ namespace Vendor.DriveServiceTool.xline
 				{
 					if (!aliasChecked)
 					{
-						if (this[0].Parameter(3)[0].Online)
+						if (this[0].Parameter((uint)xLineChannel.PN_xLine.PN_DV_DeviceAliasName)[0].Online)
 						{
 							aliasChecked = true;
 						}
-						base.AliasName = this[0].Parameter(3)[0].DirectAsString;
+						base.AliasName = this[0].Parameter((uint)xLineChannel.PN_xLine.PN_DV_DeviceAliasName)[0].DirectAsString;
 					}
 				}
 				catch (Exception ex)
@@ -170,7 +170,7 @@ namespace Vendor.DriveServiceTool.xline
 			}
 			set
 			{
-				this[0].Parameter(3)[0].DirectAsString = value;
+				this[0].Parameter((uint)xLineChannel.PN_xLine.PN_DV_DeviceAliasName)[0].DirectAsString = value;
 				base.AliasName = value;
 			}
 		}
@@ -397,9 +397,9 @@ namespace Vendor.DriveServiceTool.xline
 				ArrayList paras = new ArrayList(300);
 				foreach (IPara para in this[0].Parameters)
 				{
-					if (para.SaveGroups[12] ||//Control
-						para.SaveGroups[3] ||//Encoder
-						para.SaveGroups[2])//Motor
+					if (para.SaveGroups[(int)SaveGroups.Control] ||
+						para.SaveGroups[(int)SaveGroups.Encoder] ||
+						para.SaveGroups[(int)SaveGroups.Motor])
 					{
                         paras.Add(para.Id);
 					}
@@ -416,9 +416,9 @@ namespace Vendor.DriveServiceTool.xline
 				ArrayList paras = new ArrayList(300);
 				foreach (IPara para in this[0].Parameters)
 				{
-					if (para.SaveGroups[12] ||//Control
-						para.SaveGroups[3] ||//Encoder
-						para.SaveGroups[2])//Motor
+					if (para.SaveGroups[(int)SaveGroups.Control] ||
+						para.SaveGroups[(int)SaveGroups.Encoder] ||
+						para.SaveGroups[(int)SaveGroups.Motor])
 					{
                         paras.Add(para.Id);
 					}
@@ -432,7 +432,7 @@ namespace Vendor.DriveServiceTool.xline
 		#region paraSet related
 		public override void CheckDeviceName()
 		{
-			base.AliasName = this[0].Parameter(3)[0].DirectAsString;
+			base.AliasName = this[0].Parameter((uint)xLineChannel.PN_xLine.PN_DV_DeviceAliasName)[0].DirectAsString;
 		}
 		#region unit functions
 		public struct ExponentText
@@ -1024,7 +1024,7 @@ namespace Vendor.DriveServiceTool.xline
                 }
                 foreach (IPara para in this[0].Parameters)
                 {
-                    if (para.SaveGroups[10])//SysCalib
+                    if (para.SaveGroups[(int)SaveGroups.SysCalib])
                     {
                         try
                         {

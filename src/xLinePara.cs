@@ -35,8 +35,8 @@ namespace Vendor.DriveServiceTool.xline
 		{
 			get
 			{
-				// Parameters with a write level above 4 never report a save group.
-				if(this.WriteLevel > 4)
+				// Parameters with a write level above Internal never report a save group.
+				if(this.WriteLevel > (uint)UserLevels.Internal)
 				{
 					return false;
 				}
@@ -46,9 +46,9 @@ namespace Vendor.DriveServiceTool.xline
 				{
 					if(SaveGroups[n])
 					{
-						// SysCalib counts only for users at global level 4 or higher, and SaveJit
+						// SysCalib counts only for users at global level Internal or higher, and SaveJit
 						// never counts; any other set group makes the result true.
-						if((xLineDevice.SaveGroups)Enum.ToObject(typeof(xLineDevice.SaveGroups), n) == xLineDevice.SaveGroups.SysCalib && BService.Instance.GlobalUserLevel < 4)
+						if((xLineDevice.SaveGroups)Enum.ToObject(typeof(xLineDevice.SaveGroups), n) == xLineDevice.SaveGroups.SysCalib && BService.Instance.GlobalUserLevel < (uint)UserLevels.Internal)
 						{
 							continue;
 						}
