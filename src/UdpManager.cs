@@ -34,9 +34,8 @@ namespace Vendor.DriveServiceTool.xline
         {
             pingOpenTimeout = 500;
             base.Online = false;
-            ((Interfaces.IDmObject)this).Online = online;
+            Online = online;
             ParentOnlineDepended = false;
-            pingOpenTimeout = 500;
         }
 
 
@@ -49,10 +48,10 @@ namespace Vendor.DriveServiceTool.xline
 				// A log entry is written only when the manager goes from offline to online.
 				if(value)
 				{
-					if(!((Interfaces.IDmObject)this).Online)
+					if(!Online)
 					{
 						BService.Instance.MessageCollection.AddLog(
-							"Interface allocated",(Interfaces.IDmObject)this);
+							"Interface allocated",this);
 					}
 					base.Online = value;
                 }
@@ -88,14 +87,14 @@ namespace Vendor.DriveServiceTool.xline
 
 		public override void Open(string Ip)
 		{
-			((BService)BService.Instance).MessageCollection.AddLog(
+			BService.Instance.MessageCollection.AddLog(
 				string.Format("Waiting for connection to {0}",Ip),this);
-			if(!((Interfaces.IDmObject)this).Online)
+			if(!Online)
 				throw(new Exception(
 					"Requested operation only online available"));
             UdpChannel ch = new UdpChannel(Ip, UPA_SERVER_PORT); 
             Add(ch);
-			((BService)BService.Instance).MessageCollection.AddLog(
+			BService.Instance.MessageCollection.AddLog(
 					string.Format("Device {0} connected",ch.DeviceInfo),ch);
 
 		}
@@ -106,7 +105,7 @@ namespace Vendor.DriveServiceTool.xline
 		/// </summary>
 		public UdpChannel PingOpen(string Ip)
 		{
-			if(!((Interfaces.IDmObject)this).Online)
+			if(!Online)
 				throw(new Exception(
 					"Requested operation only online available"));
 			try
@@ -115,19 +114,19 @@ namespace Vendor.DriveServiceTool.xline
                 {
                     throw (new Exception("Scan aborted"));
                 }
-				((BService)BService.Instance).MessageCollection.AddLog(
+				BService.Instance.MessageCollection.AddLog(
 					string.Format("Try to open {0}",Ip),this);
                 UdpChannel ch = new UdpChannel(Ip, UPA_SERVER_PORT, true);
                 // A failed first ping is ignored; the channel is added all the same.
                 try { ch.PingCommunication(); }catch{}
                 Add(ch);
-				((BService)BService.Instance).MessageCollection.AddLog(
+				BService.Instance.MessageCollection.AddLog(
 					string.Format("Device {0} opened",ch.DeviceInfo),ch);
 				return ch;
 			}
 			catch(Exception e)
 			{
-				((BService)BService.Instance).MessageCollection.AddLog(
+				BService.Instance.MessageCollection.AddLog(
 					string.Format("Device {0} open failed",Ip),this);
 				// Logs the failure and then passes the exception on to the caller.
 				throw(e);
@@ -156,7 +155,7 @@ namespace Vendor.DriveServiceTool.xline
 		public void Scan(IPAddress Lowest, IPAddress Highest, int Ttl, int Timeout)
 		{
 			scanAborted = false;
-			((BService)BService.Instance).MessageCollection.AddLog(
+			BService.Instance.MessageCollection.AddLog(
 				string.Format("Searching devices from IP {0} to {1}",Lowest,Highest),this);
 			scanNetworkData data = new scanNetworkData();
 			foundIps = new List<IPAddress>();
@@ -181,7 +180,7 @@ namespace Vendor.DriveServiceTool.xline
 						data.Pings.Add(ping);
 					ping.PingCompleted += new PingCompletedEventHandler(ping_PingCompleted);
 					IPAddress target = new IPAddress(swapBytes(BitConverter.GetBytes(i)));
-					((BService)(BService.Instance)).Sleep(5);
+					BService.Instance.Sleep(5);
 					ping.SendAsync(target,data);
 				}
 				for(uint i=iLow;i<=iHigh; i++)
@@ -191,7 +190,7 @@ namespace Vendor.DriveServiceTool.xline
 						data.Pings.Add(ping);
 					ping.PingCompleted += new PingCompletedEventHandler(ping_PingCompleted);
 					IPAddress target = new IPAddress(swapBytes(BitConverter.GetBytes(i)));
-					((BService)(BService.Instance)).Sleep(5);
+					BService.Instance.Sleep(5);
 					ping.SendAsync(target,data);
 				}
 				// wait for Workers
@@ -202,7 +201,7 @@ namespace Vendor.DriveServiceTool.xline
 					{
 						throw(new Exception("Scan aborted"));
 					}
-					((BService)(BService.Instance)).DoDefault();
+					BService.Instance.DoDefault();
 					Monitor.Enter(data.Workers);
 					try
 					{
@@ -225,8 +224,8 @@ namespace Vendor.DriveServiceTool.xline
 					}
 					if(DateTime.Now > dtEnd)
 						break;
-					((BService)(BService.Instance)).Sleep(10);
-					((BService)(BService.Instance)).DoDefault();
+					BService.Instance.Sleep(10);
+					BService.Instance.DoDefault();
 					Monitor.Enter(data.Workers);
 					try
 					{
@@ -319,7 +318,7 @@ namespace Vendor.DriveServiceTool.xline
 				return;
 			try
 			{
-				((BService)BService.Instance).MessageCollection.AddLog(
+				BService.Instance.MessageCollection.AddLog(
 					string.Format("Searching devices in network {0}",net.Name),this);
 				data.Workers = new List<TagBackgroundWorker>();
 				data.Pings = new List<Ping>();
@@ -341,7 +340,7 @@ namespace Vendor.DriveServiceTool.xline
 					lock(data.Pings)
 						data.Pings.Add(ping);
 					ping.PingCompleted += new PingCompletedEventHandler(ping_PingCompleted);
-					((BService)(BService.Instance)).Sleep(5);
+					BService.Instance.Sleep(5);
 					ping.SendAsync(new IPAddress(ipNew),data);
 				}
 
@@ -359,7 +358,7 @@ namespace Vendor.DriveServiceTool.xline
 					lock(data.Pings)
 						data.Pings.Add(ping);
 					ping.PingCompleted += new PingCompletedEventHandler(ping_PingCompleted);
-					((BService)(BService.Instance)).Sleep(5);
+					BService.Instance.Sleep(5);
 					ping.SendAsync(new IPAddress(ipNew),data);
 				}
 				// wait for Workers
@@ -370,7 +369,7 @@ namespace Vendor.DriveServiceTool.xline
 					{
 						throw(new Exception("Scan aborted"));
 					}
-					((BService)(BService.Instance)).DoDefault();
+					BService.Instance.DoDefault();
 					Monitor.Enter(data.Workers);
 					try
 					{
@@ -392,8 +391,8 @@ namespace Vendor.DriveServiceTool.xline
 					}
 					if(DateTime.Now > dtEnd)
 						break;
-					((BService)(BService.Instance)).Sleep(10);
-					((BService)(BService.Instance)).DoDefault();
+					BService.Instance.Sleep(10);
+					BService.Instance.DoDefault();
 					Monitor.Enter(data.Workers);
 					try
 					{
@@ -561,7 +560,6 @@ namespace Vendor.DriveServiceTool.xline
 					{
 						Monitor.Exit(data.Workers);
 					}
-					worker.WorkerSupportsCancellation = true; 
 					worker.RunWorkerAsync(data);
 				}
 			}
@@ -660,10 +658,10 @@ namespace Vendor.DriveServiceTool.xline
 
         public override void Close()
         {
-            if (((Interfaces.IDmObject)this).Online)
+            if (Online)
             {
-                ((BService)BService.Instance).MessageCollection.AddLog(
-                "Interface released",(Interfaces.IDmObject)this);
+                BService.Instance.MessageCollection.AddLog(
+                "Interface released",this);
             }
         }
 
