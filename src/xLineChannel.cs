@@ -785,7 +785,7 @@ namespace Vendor.DriveServiceTool.xline
                           // with identical settings. For example, 4 subs, non-complex, first
                           // description: aliases 0..3. For a complex parameter, each description
                           // creates exactly one sub parameter.
-                          for (uint alias = subParaIdx; alias <= ((!isComplex) ? ((uint)ParaSubCount - 1) : subParaIdx); alias++)
+                          for (uint alias = subParaIdx; alias <= ((!isComplex) ? (ParaSubCount - 1) : subParaIdx); alias++)
                           {
                             BSubParaBool NativeSubPara = new BSubParaBool(alias, subParaName, default_I != 0);
                             NativeSubPara.Introduction = subParaIntroduction;
@@ -793,7 +793,7 @@ namespace Vendor.DriveServiceTool.xline
                           }
                           break;
                         case (byte)DeviceDataTypes.STR:
-                          for (uint alias = subParaIdx; alias <= ((!isComplex) ? ((uint)ParaSubCount - 1) : subParaIdx); alias++)
+                          for (uint alias = subParaIdx; alias <= ((!isComplex) ? (ParaSubCount - 1) : subParaIdx); alias++)
                           {
                             BSubParaString NativeSubPara = new BSubParaString(alias, subParaName, (int)maxStrLen, subParaDataName);
                             NativeSubPara.Introduction = subParaIntroduction;
@@ -801,7 +801,7 @@ namespace Vendor.DriveServiceTool.xline
                           }
                           break;
                         case (byte)DeviceDataTypes.CSTRP:
-                          for (uint alias = subParaIdx; alias <= ((!isComplex) ? ((uint)ParaSubCount - 1) : subParaIdx); alias++)
+                          for (uint alias = subParaIdx; alias <= ((!isComplex) ? (ParaSubCount - 1) : subParaIdx); alias++)
                           {
                             BSubParaString NativeSubPara = new BSubParaString(alias, subParaName, (int)maxStrLen, subParaDataName);
                             NativeSubPara.Introduction = subParaIntroduction;
@@ -809,7 +809,7 @@ namespace Vendor.DriveServiceTool.xline
                           }
                           break;
                         case (byte)DeviceDataTypes.F32:
-                          for (uint alias = subParaIdx; alias <= ((!isComplex) ? ((uint)ParaSubCount - 1) : subParaIdx); alias++)
+                          for (uint alias = subParaIdx; alias <= ((!isComplex) ? (ParaSubCount - 1) : subParaIdx); alias++)
                           {
                             BSubParaFloat NativeSubPara = new BSubParaFloat(alias, subParaName, subParaPhysUnit, subMin, subMax, subDefault);
                             NativeSubPara.Introduction = subParaIntroduction;
@@ -817,7 +817,7 @@ namespace Vendor.DriveServiceTool.xline
                           }
                           break;
                         case (byte)DeviceDataTypes.I16:
-                          for (uint alias = subParaIdx; alias <= ((!isComplex) ? ((uint)ParaSubCount - 1) : subParaIdx); alias++)
+                          for (uint alias = subParaIdx; alias <= ((!isComplex) ? (ParaSubCount - 1) : subParaIdx); alias++)
                           {
                             BSubParaInt16 NativeSubPara = new BSubParaInt16(alias, subParaName, ParaShowType, subParaPhysUnit, (Int16)min_I, (Int16)max_I, (Int16)default_I);
                             NativeSubPara.Introduction = subParaIntroduction;
@@ -825,7 +825,7 @@ namespace Vendor.DriveServiceTool.xline
                           }
                           break;
                         case (byte)DeviceDataTypes.I32:
-                          for (uint alias = subParaIdx; alias <= ((!isComplex) ? ((uint)ParaSubCount - 1) : subParaIdx); alias++)
+                          for (uint alias = subParaIdx; alias <= ((!isComplex) ? (ParaSubCount - 1) : subParaIdx); alias++)
                           {
                             BSubParaInt32 NativeSubPara = new BSubParaInt32(alias, subParaName, ParaShowType, subParaPhysUnit, min_I, max_I, default_I);
                             NativeSubPara.Introduction = subParaIntroduction;
@@ -833,7 +833,7 @@ namespace Vendor.DriveServiceTool.xline
                           }
                           break;
                         case (byte)DeviceDataTypes.I8:
-                          for (uint alias = subParaIdx; alias <= ((!isComplex) ? ((uint)ParaSubCount - 1) : subParaIdx); alias++)
+                          for (uint alias = subParaIdx; alias <= ((!isComplex) ? (ParaSubCount - 1) : subParaIdx); alias++)
                           {
                             BSubParaInt8 NativeSubPara = new BSubParaInt8(alias, subParaName, ParaShowType, subParaPhysUnit, (sbyte)min_I, (sbyte)max_I, (sbyte)default_I);
                             NativeSubPara.Introduction = subParaIntroduction;
@@ -841,7 +841,7 @@ namespace Vendor.DriveServiceTool.xline
                           }
                           break;
                         case (byte)DeviceDataTypes.U16:
-                          for (uint alias = subParaIdx; alias <= ((!isComplex) ? ((uint)ParaSubCount - 1) : subParaIdx); alias++)
+                          for (uint alias = subParaIdx; alias <= ((!isComplex) ? (ParaSubCount - 1) : subParaIdx); alias++)
                           {
                             BSubParaUInt16 NativeSubPara = new BSubParaUInt16(alias, subParaName, ParaShowType, subParaPhysUnit, (UInt16)min_U, (UInt16)max_U, (UInt16)default_U);
                             NativeSubPara.Introduction = subParaIntroduction;
@@ -849,7 +849,7 @@ namespace Vendor.DriveServiceTool.xline
                           }
                           break;
                         case (byte)DeviceDataTypes.U32:
-                          for (uint alias = subParaIdx; alias <= ((!isComplex) ? ((uint)ParaSubCount - 1) : subParaIdx); alias++)
+                          for (uint alias = subParaIdx; alias <= ((!isComplex) ? (ParaSubCount - 1) : subParaIdx); alias++)
                           {
                             BSubParaUInt32 NativeSubPara = new BSubParaUInt32(alias, subParaName, ParaShowType, subParaPhysUnit, min_U, max_U, default_U);
                             NativeSubPara.Introduction = subParaIntroduction;
@@ -857,7 +857,7 @@ namespace Vendor.DriveServiceTool.xline
                           }
                           break;
                         case (byte)DeviceDataTypes.U8:
-                          for (uint alias = subParaIdx; alias <= ((!isComplex) ? ((uint)ParaSubCount - 1) : subParaIdx); alias++)
+                          for (uint alias = subParaIdx; alias <= ((!isComplex) ? (ParaSubCount - 1) : subParaIdx); alias++)
                           {
                             BSubParaUInt8 NativeSubPara = new BSubParaUInt8(alias, subParaName, ParaShowType, subParaPhysUnit, (byte)min_U, (byte)max_U, (byte)default_U);
                             NativeSubPara.Introduction = subParaIntroduction;
@@ -1056,7 +1056,7 @@ namespace Vendor.DriveServiceTool.xline
                 ((NativeList.Child(GroupID)) as xLineParaGroup).Add(NewPara);
 
                 // For each subpara
-                xLineDeviceParaCache.TB_SubParameterRow[] SubParameterRows = (TB_ParameterRows[ParaIdx] as xLineDeviceParaCache.TB_ParameterRow).GetTB_SubParameterRows();
+                xLineDeviceParaCache.TB_SubParameterRow[] SubParameterRows = TB_ParameterRows[ParaIdx].GetTB_SubParameterRows();
                 for (uint subParaIdx = 0; subParaIdx < ParaSubCount; subParaIdx++)
                 {
                   // Unlike the live scan, the process flag is ANDed before the try, so a missing
@@ -1273,7 +1273,7 @@ namespace Vendor.DriveServiceTool.xline
                 if (DeviceId != device.Id)
                   BService.Instance.MessageCollection.AddLog("Differences in online device detected, device id", DeviceId.ToString() + " != " + device.Id.ToString(), ToString());
                 if (DV_SwVersion != device.SwVersionString)
-                  BService.Instance.MessageCollection.AddLog("Differences in online device detected, SW version string", DV_SwVersion.ToString() + " != " + device.SwVersionString.ToString(), ToString());
+                  BService.Instance.MessageCollection.AddLog("Differences in online device detected, SW version string", DV_SwVersion + " != " + device.SwVersionString, ToString());
                 if (SwVersion != device.SwVersion)
                   BService.Instance.MessageCollection.AddLog("Differences in online device detected, SW version number", SwVersion.ToString() + " != " + device.SwVersion.ToString(), ToString());
 
@@ -1475,12 +1475,12 @@ namespace Vendor.DriveServiceTool.xline
             {
                 // Seek the stream to the correct position
                 sub = subPara as ASubPara;
-                br = new BinaryReader(((subPara as ASubPara).Parent as APara).ParaStream as Stream, System.Text.Encoding.ASCII);
+                br = new BinaryReader((sub.Parent as APara).ParaStream as Stream, System.Text.Encoding.ASCII);
                 // A negative stream position means the sub was never placed in the stream, and
                 // reading it is refused.
-                if ((subPara as ASubPara).StreamPos < 0)
+                if (sub.StreamPos < 0)
                     throw new xLineException(Errors.GeneralParaAccessError, subPara as ADmObject);
-                br.BaseStream.Seek((subPara as ASubPara).StreamPos, SeekOrigin.Begin);
+                br.BaseStream.Seek(sub.StreamPos, SeekOrigin.Begin);
             }
             catch (Exception e)
             {
@@ -1532,8 +1532,8 @@ namespace Vendor.DriveServiceTool.xline
 
             // Seek the stream to the correct position
             ASubPara sub = subPara as ASubPara;
-            BinaryWriter bw = new BinaryWriter(((subPara as ASubPara).Parent as APara).ParaStream as Stream, System.Text.Encoding.ASCII);
-            bw.BaseStream.Seek((subPara as ASubPara).StreamPos, SeekOrigin.Begin);
+            BinaryWriter bw = new BinaryWriter((sub.Parent as APara).ParaStream as Stream, System.Text.Encoding.ASCII);
+            bw.BaseStream.Seek(sub.StreamPos, SeekOrigin.Begin);
 
             // Write
             if (sub is BSubParaUInt8)
@@ -1771,13 +1771,13 @@ namespace Vendor.DriveServiceTool.xline
                             newParaObject = new xLinePara(parameterRow.Id,
                               sParameterRowName, origPara_ReadLevel, origPara_WriteLevel, origPara_SaveGroups, nPara.ParaStream);
                             group.Add(newParaObject);
-                            (newParaObject as xLinePara).interactive = nPara.IsInteractive;
-                            (newParaObject as xLinePara).processSuitable = nPara.IsProcessSuitable;
+                            newParaObject.interactive = nPara.IsInteractive;
+                            newParaObject.processSuitable = nPara.IsProcessSuitable;
                             if (parameterRow.IsIntroduction)
-                                (newParaObject as xLinePara).Introduction = parameterRow.Introduction;
+                                newParaObject.Introduction = parameterRow.Introduction;
                             else
-                                (newParaObject as xLinePara).Introduction = nPara.Introduction;
-                            (newParaObject as xLinePara).memType = nPara.MemType;
+                                newParaObject.Introduction = nPara.Introduction;
+                            newParaObject.memType = nPara.MemType;
                             uint SubIndex = 0;
                             // View sub rows are matched to native subs by position. A sub the
                             // native parameter cannot supply is skipped without advancing
@@ -1827,7 +1827,7 @@ namespace Vendor.DriveServiceTool.xline
                                             break;
                                         }
 
-                                        string range_Unit = (sub as ASubPara).BaseUnit;
+                                        string range_Unit = sub.BaseUnit;
                                         if (subParameterRow.IsUnit)
                                             range_Unit = subParameterRow.Unit;
                                         string range_Name = sub.TextId;
@@ -1974,7 +1974,7 @@ namespace Vendor.DriveServiceTool.xline
                             // not, the copy is dropped for the native layout.
                             try
                             {
-                                (newParaObject as xLinePara).CheckStreamArrangement();
+                                newParaObject.CheckStreamArrangement();
                             }
                             catch (Exception e)
                             {
@@ -1991,7 +1991,7 @@ namespace Vendor.DriveServiceTool.xline
                     // out of this view.
                     if (newParaObject == null && nPara.ReadLevel <= 2)
                     {
-                        ADmObject group = SearchGroupNode(OthersGroup, (nPara.Parent.TextId)  as String, ADmObject.PathSeperator);
+                        ADmObject group = SearchGroupNode(OthersGroup, nPara.Parent.TextId, ADmObject.PathSeperator);
                         if (group == null)
                         {
                             group = new xLineParaGroup(nPara.Parent.TextId);
@@ -2000,9 +2000,9 @@ namespace Vendor.DriveServiceTool.xline
 
                         newParaObject = new xLinePara(nPara.Id,
                           nPara.TextId, nPara.ReadLevel, nPara.WriteLevel, nPara.SaveGroups, nPara.ParaStream);
-                        (newParaObject as xLinePara).interactive = nPara.interactive;
-                        (newParaObject as xLinePara).processSuitable = nPara.processSuitable;
-                        (newParaObject as xLinePara).Introduction = nPara.Introduction;
+                        newParaObject.interactive = nPara.interactive;
+                        newParaObject.processSuitable = nPara.processSuitable;
+                        newParaObject.Introduction = nPara.Introduction;
                         (group as xLineParaGroup).Add(newParaObject);
 
                         // Each sub is rebuilt with the native settings, because the native object
@@ -2109,7 +2109,7 @@ namespace Vendor.DriveServiceTool.xline
                         // optimize stream: reorganize stream, remove duplicates
                         try
                         {
-                            (newParaObject as xLinePara).CheckStreamArrangement();
+                            newParaObject.CheckStreamArrangement();
                         }
                         catch (Exception e)
                         {
