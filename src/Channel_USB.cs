@@ -746,8 +746,7 @@ namespace Vendor.DriveServiceTool.xline
 						// Takes the first value under the App Paths key. A missing key makes rs null,
 						// and the catch returns "".
 						string key = rs.GetValueNames()[0];
-						string zw = "";
-						return rs.GetValue(key, zw).ToString();
+						return rs.GetValue(key, "").ToString();
 					}
 				}
 				catch (Exception)
@@ -818,9 +817,7 @@ namespace Vendor.DriveServiceTool.xline
 						else first=false;
 					}
 
-					string[] li=(string[])l3.ToArray(typeof(string));
-
-					return li;
+					return (string[])l3.ToArray(typeof(string));
 				}
 				catch (Exception)
 				{

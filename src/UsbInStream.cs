@@ -261,7 +261,7 @@ namespace Vendor.DriveServiceTool.xline
         {
           Monitor.Enter(queue);
           if (queue.Count == 0) break;
-          buffer[offset+i] = (Byte)(queue.Dequeue());
+          buffer[offset+i] = queue.Dequeue();
         }
         finally { Monitor.Exit(queue); }
         i++;

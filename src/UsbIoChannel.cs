@@ -31,7 +31,7 @@ namespace Vendor.DriveServiceTool.xline
 		/// Timeouts are in milliseconds: a fixed 600 ms start plus 0.1 ms per byte, so 1000 bytes
 		/// give 700 ms.
 		/// </summary>
-		private const double TO_COM_BYTE		= (double)0.1;
+		private const double TO_COM_BYTE		= 0.1;
 
 		/// <summary>
 		/// Two attempts in total: the first failure resets the port and retries, the second is
@@ -121,7 +121,7 @@ namespace Vendor.DriveServiceTool.xline
 		/// <summary>
 		/// Without streams the channel can never go online.
 		/// </summary>
-		public UsbIoChannel():this((UsbInStream)null, (UsbOutStream)null, false)
+		public UsbIoChannel():this(null, null, false)
 		{
 		}
 

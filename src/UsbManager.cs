@@ -21,12 +21,7 @@ namespace Vendor.DriveServiceTool.xline
     {
       // Takes the text between the first "(" and the next ")", so "USB (COM3)" gives "COM3"; a
       // name without "(" throws IndexOutOfRangeException.
-      string s = port;
-      string[] a, b;
-      a = s.Split('(');
-      string c = a[1];
-      b = c.Split(')');
-      portName = b[0];
+      portName = port.Split('(')[1].Split(')')[0];
       Online = online;
       ParentOnlineDepended = false;
     }

@@ -777,7 +777,7 @@ namespace Vendor.DriveServiceTool.xline
 		};
 		private bool Bit(ulong flagword, int BitPos)
 		{
-			return ((long)((ulong)flagword & ((ulong)1 << BitPos)) != 0);
+			return ((flagword & ((ulong)1 << BitPos)) != 0);
 		}
 		public override bool DeviceActive
 		{

@@ -30,10 +30,8 @@ namespace Vendor.DriveServiceTool.xline
 		{
 			get
 			{
-				System.Resources.ResourceManager _ResMan;
 				// A new ResourceManager is made on every access.
-				_ResMan = new System.Resources.ResourceManager(typeof(ExceptionXline).ToString(), typeof(xLineException).Assembly);
-				return _ResMan;
+				return new System.Resources.ResourceManager(typeof(ExceptionXline).ToString(), typeof(xLineException).Assembly);
 			}
 		}
 

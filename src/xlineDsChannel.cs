@@ -41,8 +41,8 @@ namespace Vendor.DriveServiceTool.xline
                 {
                     // The signal is resolved from the three per-channel parameters: id, sub-id and
                     // signal type.
-                    signal = signals.IdToSignal((int)Convert.ToDouble(ChannelId.DirectAsDouble),
-                        (int)Convert.ToDouble(ChannelSubId.DirectAsDouble),
+                    signal = signals.IdToSignal((int)ChannelId.DirectAsDouble,
+                        (int)ChannelSubId.DirectAsDouble,
                         (DsSignalTypes)Enum.ToObject(typeof(DsSignalTypes), Convert.ToInt32(ChannelWhat.DirectAsDouble)));
                 }
                 catch (Exception e)

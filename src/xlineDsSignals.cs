@@ -66,7 +66,7 @@ namespace Vendor.DriveServiceTool.xline
         {
           // Each row is taken to have an Id equal to its position, so an empty name at Id n leaves
           // n valid scope signals.
-          this.signalCount = Convert.ToInt32((subpara as IDmObject).Id);
+          this.signalCount = Convert.ToInt32(subpara.Id);
 
           break;
         }
@@ -232,7 +232,7 @@ namespace Vendor.DriveServiceTool.xline
       //
       // Get count for processable subparameter
       //
-      (device as IDmObject).Search(typeof(ISubPara), subparaList);
+      this.device.Search(typeof(ISubPara), subparaList);
 
       int suitableCount = 0;
 
