@@ -230,7 +230,7 @@ namespace Vendor.DriveServiceTool.xline
 		{
 			// Reads the contents from id/subId/dataset and returns the number of bytes stored into ba.
 			int errorCounter = 0;
-			int no;
+			int byteCount;
 
 			MemoryStream tgHeaderOut = null;
 			MemoryStream tgDataOut = null;
@@ -359,7 +359,7 @@ namespace Vendor.DriveServiceTool.xline
 
 						// This count is the return value. Callers such as LookupComMessages treat
 						// only a count of 1 as a valid result.
-						no = Convert.ToInt32(srIn.ReadUInt32());
+						byteCount = Convert.ToInt32(srIn.ReadUInt32());
 						monRx += 4;
 
 						int errorCode = srIn.ReadInt32();
@@ -382,7 +382,7 @@ namespace Vendor.DriveServiceTool.xline
 						dataWriter.Write(dataSegment);	// 4
 						dataWriter.Write(dataId);		// 4
 						dataWriter.Write(dataSubId);	// 4
-						dataWriter.Write(no);			// 4
+						dataWriter.Write(byteCount);			// 4
 						dataWriter.Write(errorCode);	// 4
 						dataWriter.Write(length);		// 4
 						dataWriter.Write(ba);
@@ -437,7 +437,7 @@ namespace Vendor.DriveServiceTool.xline
 			{
 				MonitorEnd();
 			}
-			return no;
+			return byteCount;
 		}
 
 
@@ -627,8 +627,8 @@ namespace Vendor.DriveServiceTool.xline
 	{
 		private struct UdpState
 		{
-			public UdpClient u;
-			public IPEndPoint e;
+			public UdpClient client;
+			public IPEndPoint endPoint;
 		}
 
 		private const int UPA_LISTENER_PORT=1317;
@@ -647,18 +647,18 @@ namespace Vendor.DriveServiceTool.xline
 		/// </summary>
 		void OnReceive(IAsyncResult ar)
 		{
-			UdpClient u = ((UdpState)(ar.AsyncState)).u;
-			IPEndPoint e = ((UdpState)ar.AsyncState).e;
+			UdpClient client = ((UdpState)(ar.AsyncState)).client;
+			IPEndPoint endPoint = ((UdpState)ar.AsyncState).endPoint;
 
-			byte [] data = u.EndReceive(ar, ref e);
+			byte [] data = client.EndReceive(ar, ref endPoint);
 			// LookUp holds the lock while it logs and clears the list.
 			lock (Messages)
 				Messages.Add(System.Text.Encoding.ASCII.GetString (data));
 
-			UdpState s = new UdpState ();
-			s.e = e;
-			s.u = u;
-			u.BeginReceive (new AsyncCallback (OnReceive), s);
+			UdpState state = new UdpState ();
+			state.endPoint = endPoint;
+			state.client = client;
+			client.BeginReceive (new AsyncCallback (OnReceive), state);
 		}
 
 		public override bool Connect()
@@ -669,10 +669,10 @@ namespace Vendor.DriveServiceTool.xline
 				// port is already bound by another listener.
 				end = new IPEndPoint( IPAddress.Any, UPA_LISTENER_PORT ); // IPEndPoint für UDP-Empfang bereitstellen
 				udp = new UdpClient( end );  //UDP-UdpClient-Objekt für UDP-empfang instanzieren.
-				UdpState s = new UdpState();
-				s.e = end;
-				s.u = udp;
-				udp.BeginReceive(new AsyncCallback(OnReceive), s);
+				UdpState state = new UdpState();
+				state.endPoint = end;
+				state.client = udp;
+				udp.BeginReceive(new AsyncCallback(OnReceive), state);
 				return true;
 			}
 			catch(Exception)
@@ -695,22 +695,22 @@ namespace Vendor.DriveServiceTool.xline
 					// is logged whole as information.
 					if ((idx) > 0)
 					{
-						string para1 = "";
-						string para2 = "";
+						string messageText = "";
+						string messageKind = "";
 
 						try
 						{
-							para1 = message.Substring(idx + 1);
-							para2 = message.Substring(0, idx);
+							messageText = message.Substring(idx + 1);
+							messageKind = message.Substring(0, idx);
 						}
 						catch (Exception)
 						{}
 					
 	
-						if(para2=="Info") BService.Instance.MessageCollection.AddInformation(para1, ObjectName, end.ToString());
-						else if(para2=="Warning") BService.Instance.MessageCollection.AddWarning(para1, ObjectName, end.ToString());
-						else if(para2=="Error") BService.Instance.MessageCollection.AddError(para1, ObjectName, end.ToString());
-						else if(para2=="FatalError") BService.Instance.MessageCollection.AddError(para1, ObjectName, end.ToString());
+						if(messageKind=="Info") BService.Instance.MessageCollection.AddInformation(messageText, ObjectName, end.ToString());
+						else if(messageKind=="Warning") BService.Instance.MessageCollection.AddWarning(messageText, ObjectName, end.ToString());
+						else if(messageKind=="Error") BService.Instance.MessageCollection.AddError(messageText, ObjectName, end.ToString());
+						else if(messageKind=="FatalError") BService.Instance.MessageCollection.AddError(messageText, ObjectName, end.ToString());
 						else BService.Instance.MessageCollection.AddInformation(message, ObjectName, end.ToString());
 					}
 					else BService.Instance.MessageCollection.AddInformation(message, ObjectName, end.ToString());
@@ -762,40 +762,40 @@ namespace Vendor.DriveServiceTool.xline
 			{
 				try
 				{
-					string zw="";
+					string command="";
 					using (RegistryKey rs=Registry.ClassesRoot.OpenSubKey(sOpen, false))
 					{
 						string key=rs.GetValueNames()[0];
-						zw=rs.GetValue(key,zw).ToString();
+						command=rs.GetValue(key,command).ToString();
 					}
-					string sp = DriveServiceTool.Abstracts.BService.Instance.Directories.DirDocuments_Project + Path.DirectorySeparatorChar + DriveServiceTool.Abstracts.BService.Instance.Project.TextId + ".project";
-					string r = zw.Replace("%1", sp);
+					string projectFile = DriveServiceTool.Abstracts.BService.Instance.Directories.DirDocuments_Project + Path.DirectorySeparatorChar + DriveServiceTool.Abstracts.BService.Instance.Project.TextId + ".project";
+					string commandLine = command.Replace("%1", projectFile);
 
 					// Splits the open command on quotes. The first non-blank piece, the
 					// executable, is skipped. After it, pieces alternate between option text and
 					// quoted values, and each value is appended in quotes to the option before it.
 					// Example: "x.exe" --project:"D:\a.project" gives { "
 					// --project:\"D:\a.project\"" }.
-					string[] li1 = r.Split(new Char[] { '"' }, StringSplitOptions.RemoveEmptyEntries);
-					ArrayList l3=new ArrayList();
+					string[] pieces = commandLine.Split(new Char[] { '"' }, StringSplitOptions.RemoveEmptyEntries);
+					ArrayList options=new ArrayList();
 					bool first=true;
 					int j=0, k=0;
-					foreach(string s1 in li1)
+					foreach(string piece in pieces)
 					{
 						bool notEmpty=false;
-						foreach(char c1 in s1.ToCharArray()) if(c1!=' ') notEmpty=true;
+						foreach(char c in piece.ToCharArray()) if(c!=' ') notEmpty=true;
 						if(notEmpty==true && first==false)
 						{
 							if(j++%2 != 0)
 							{
 								//  project file name:
-								string s2 = s1.Insert(0,"\"");
-								s2 = s2.Insert(s2.Length,"\"");
+								string quotedPiece = piece.Insert(0,"\"");
+								quotedPiece = quotedPiece.Insert(quotedPiece.Length,"\"");
 
-								if((l3[k] as string) == " --project:")
+								if((options[k] as string) == " --project:")
 								{
 									// examine directory prefix:
-									FileInfo fi = new FileInfo(s1);
+									FileInfo fi = new FileInfo(piece);
 									// A missing project file is created from template.project in
 									// the firm directory before the tool is launched. A failure
 									// here returns an empty list.
@@ -803,21 +803,21 @@ namespace Vendor.DriveServiceTool.xline
 									{
 										// copy from template:
 										FileInfo template = new FileInfo(DriveServiceTool.Abstracts.BService.Instance.Directories.DirFirm + Path.DirectorySeparatorChar + "template.project");
-										template.CopyTo(s1);
+										template.CopyTo(piece);
 									}
 								}
-								l3[k]=(l3[k] as string).Insert((l3[k] as string).Length,s2);
+								options[k]=(options[k] as string).Insert((options[k] as string).Length,quotedPiece);
 								k++;
 							}
 							else
 							{
-								l3.Add(s1);
+								options.Add(piece);
 							}
 						}
 						else first=false;
 					}
 
-					return (string[])l3.ToArray(typeof(string));
+					return (string[])options.ToArray(typeof(string));
 				}
 				catch (Exception)
 				{
@@ -922,20 +922,20 @@ namespace Vendor.DriveServiceTool.xline
 					int idx = sMessage.IndexOf("#");
 					if (idx > 0)
 					{
-						string para1 = "";
-						string para2 = "";
+						string messageText = "";
+						string messageKind = "";
 
 						try
 						{
-							para1 = sMessage.Substring(idx + 1);
-							para2 = sMessage.Substring(0, idx);
+							messageText = sMessage.Substring(idx + 1);
+							messageKind = sMessage.Substring(0, idx);
 						}
 						catch (Exception) { }
 
-						if (para2 == "Info") BService.Instance.MessageCollection.AddInformation(para1, com.ToString(), ObjectName);
-						else if (para2 == "Warning") BService.Instance.MessageCollection.AddWarning(para1, com.ToString(), ObjectName);
-						else if (para2 == "Error") BService.Instance.MessageCollection.AddError(para1, com.ToString(), ObjectName);
-						else if (para2 == "FatalError") BService.Instance.MessageCollection.AddError(para1, com.ToString(), ObjectName);
+						if (messageKind == "Info") BService.Instance.MessageCollection.AddInformation(messageText, com.ToString(), ObjectName);
+						else if (messageKind == "Warning") BService.Instance.MessageCollection.AddWarning(messageText, com.ToString(), ObjectName);
+						else if (messageKind == "Error") BService.Instance.MessageCollection.AddError(messageText, com.ToString(), ObjectName);
+						else if (messageKind == "FatalError") BService.Instance.MessageCollection.AddError(messageText, com.ToString(), ObjectName);
 						else BService.Instance.MessageCollection.AddInformation(sMessage, com.ToString(), ObjectName);
 					}
 					else
@@ -973,20 +973,20 @@ namespace Vendor.DriveServiceTool.xline
 				int idx = sMessages.IndexOf("#");
 				if (idx > 0)
 				{
-					string para1 = "";
-					string para2 = "";
+					string messageText = "";
+					string messageKind = "";
 
 					try
 					{
-						para1 = sMessages.Substring(idx + 1);
-						para2 = sMessages.Substring(0, idx);
+						messageText = sMessages.Substring(idx + 1);
+						messageKind = sMessages.Substring(0, idx);
 					}
 					catch (Exception) { }
 
-					if (para2 == "Info") BService.Instance.MessageCollection.AddInformation(para1, device.ToString(), ObjectName);
-					else if (para2 == "Warning") BService.Instance.MessageCollection.AddWarning(para1, device.ToString(), ObjectName);
-					else if (para2 == "Error") BService.Instance.MessageCollection.AddError(para1, device.ToString(), ObjectName);
-					else if (para2 == "FatalError") BService.Instance.MessageCollection.AddError(para1, device.ToString(), ObjectName);
+					if (messageKind == "Info") BService.Instance.MessageCollection.AddInformation(messageText, device.ToString(), ObjectName);
+					else if (messageKind == "Warning") BService.Instance.MessageCollection.AddWarning(messageText, device.ToString(), ObjectName);
+					else if (messageKind == "Error") BService.Instance.MessageCollection.AddError(messageText, device.ToString(), ObjectName);
+					else if (messageKind == "FatalError") BService.Instance.MessageCollection.AddError(messageText, device.ToString(), ObjectName);
 					else BService.Instance.MessageCollection.AddInformation(sMessages, device.ToString(), ObjectName);
 				}
 				else

@@ -81,8 +81,8 @@ namespace Vendor.DriveServiceTool.xline
         private void singlePing()
         {
             PingReply answer;
-            using (Ping Ping = new Ping())
-                answer = Ping.Send(IPAddress.Parse(TextId));
+            using (Ping ping = new Ping())
+                answer = ping.Send(IPAddress.Parse(TextId));
 
             if (answer.Status != IPStatus.Success)
             {
