@@ -82,7 +82,7 @@ namespace Vendor.DriveServiceTool.xline
     }
 
     /// <summary>
-    /// A pause of zero signals the event at once so that pausWriteEnd does not block.
+    /// A pause of zero signals the event at once so that pauseWriteEnd does not block.
     /// </summary>
     private void pauseWriteBegin(int ms)
     {
@@ -98,7 +98,7 @@ namespace Vendor.DriveServiceTool.xline
 			}
       downGradeTimer.Change(ms, Timeout.Infinite);
     }
-    private void pausWriteEnd()
+    private void pauseWriteEnd()
     {
       pauseElapsedEvent.WaitOne();
     }
@@ -375,7 +375,7 @@ namespace Vendor.DriveServiceTool.xline
           {
             doneCounter = 0;
             pauseWriteBegin(pauseTime);
-            pausWriteEnd();
+            pauseWriteEnd();
           }
 
           UsbMonitor.OutStr_ThreadNettoBytes += maxByteNumber;

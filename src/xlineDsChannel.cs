@@ -273,7 +273,7 @@ namespace Vendor.DriveServiceTool.xline
                             }
                             //special case anouncement of begin end
 
-                            uint temp = 0;
+                            uint valueIndex = 0;
 
                             // The channel number must be written before any block is requested, so
                             // that RecData delivers this channel's samples.
@@ -301,7 +301,7 @@ namespace Vendor.DriveServiceTool.xline
                                 // RecBlock has to be set before this Update, so that the fetched
                                 // RecData holds block j.
                                 RecData.Update();
-                            // z indexes within the current block (0..127), while counter and temp
+                            // z indexes within the current block (0..127), while counter and valueIndex
                             // run over the whole record.
                             for (uint z = 0; (z < blockSize) && (counter < i); z++, counter++)
                             {
@@ -314,17 +314,17 @@ namespace Vendor.DriveServiceTool.xline
                                         // The value is rounded to an int, and its four bytes are
                                         // reinterpreted as the declared value type. Signed types
                                         // keep the number as it is.
-                                        values[temp++] = BitConverter.ToInt32(BitConverter.GetBytes(Convert.ToInt32(RecData[z].AsDouble)), 0); break;
+                                        values[valueIndex++] = BitConverter.ToInt32(BitConverter.GetBytes(Convert.ToInt32(RecData[z].AsDouble)), 0); break;
                                     case DsSignalValueTypes.Unsigned8:
                                     case DsSignalValueTypes.Unsigned16:
                                     case DsSignalValueTypes.Unsigned32:
                                         // A negative int becomes its 32-bit unsigned equivalent.
                                         // Example: -1 becomes 4294967295.
-                                        values[temp++] = BitConverter.ToUInt32(BitConverter.GetBytes(Convert.ToInt32(RecData[z].AsDouble)), 0); break;
+                                        values[valueIndex++] = BitConverter.ToUInt32(BitConverter.GetBytes(Convert.ToInt32(RecData[z].AsDouble)), 0); break;
                                     case DsSignalValueTypes.Float32:
                                         // The int's bit pattern is read as an IEEE
                                         // single-precision float, not converted numerically.
-                                        values[temp++] = BitConverter.ToSingle(BitConverter.GetBytes(Convert.ToInt32(RecData[z].AsDouble)), 0); break;
+                                        values[valueIndex++] = BitConverter.ToSingle(BitConverter.GetBytes(Convert.ToInt32(RecData[z].AsDouble)), 0); break;
                                     default:
                                         throw new Exception("Invalid or none signal value type defined!");
                                 }
@@ -342,14 +342,14 @@ namespace Vendor.DriveServiceTool.xline
 
 
                             // An empty record gives an empty result.
-                            double[] A = new double[Math.Max(values.Length - 1, 0)];
+                            double[] result = new double[Math.Max(values.Length - 1, 0)];
                             for (int j = 0; j < values.Length - 1; j++)
                             {
                                 // The first recorded sample is dropped, so the result has
                                 // RecordSize - 1 entries. Example: 300 recorded values give 299.
-                                A[j] = values[j + 1];
+                                result[j] = values[j + 1];
                             }
-                            return A;
+                            return result;
                     }
                 }
                 finally

@@ -279,13 +279,13 @@ namespace Vendor.DriveServiceTool.xline
               // Check if the group for this signal already generated.
               foreach (IObjectTreeNode gr in scopeBranch.Nodes)
               {
-                AObjectTreeNode _gr = (AObjectTreeNode)gr;
+                AObjectTreeNode groupNode = (AObjectTreeNode)gr;
 
                 // Groups are matched by display text, so two scope rows with the same group string
                 // share one node.
-                if (_gr.Text == this.ValGroup[i].AsString)
+                if (groupNode.Text == this.ValGroup[i].AsString)
                 {
-                  group = _gr;
+                  group = groupNode;
 
                   break;
                 }
@@ -305,11 +305,11 @@ namespace Vendor.DriveServiceTool.xline
                 // With no break, the last subgroup whose text matches is the one used.
                 foreach (IObjectTreeNode sg in group.Nodes)
                 {
-                  AObjectTreeNode _sg = (AObjectTreeNode)sg;
+                  AObjectTreeNode subgroupNode = (AObjectTreeNode)sg;
 
-                  if (_sg.Text == this.ValSubGroup[i].AsString)
+                  if (subgroupNode.Text == this.ValSubGroup[i].AsString)
                   {
-                    subgroup = _sg;
+                    subgroup = subgroupNode;
                   }
                 }
               }
@@ -430,16 +430,16 @@ namespace Vendor.DriveServiceTool.xline
           //
           // Parameter or group
           //
-          bool flag = true;
+          bool addNode = true;
 
           // Parameters that are not process-suitable get no tree node; groups always get one, even
           // when they end up empty.
           if (child is IPara && !(child as IPara).IsProcessSuitable)
           {
-            flag = false;
+            addNode = false;
           }
 
-          if (flag == true)
+          if (addNode == true)
           {
             AObjectTreeNode subNode = new AObjectTreeNode(child.ToString());
             node.Add(subNode);
