@@ -60,7 +60,6 @@ namespace Vendor.DriveServiceTool.xline
             if (!Online || !com.Online) return;
                 
             int i = 0; 
-            BinaryWriter bw = new BinaryWriter(this);
 
             // Resizes the stream to the computed total only when the layout is to be rearranged;
             // otherwise the existing length is kept.
@@ -127,8 +126,6 @@ namespace Vendor.DriveServiceTool.xline
             bool guarded = false;
             try
             {
-                BinaryReader br = new BinaryReader(this);
-
                 int dataSet = -1;
                 if (para.Parent is AParaSet) dataSet = Convert.ToInt32(((AParaSet)para.Parent).Id); 
             
