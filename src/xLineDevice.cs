@@ -950,9 +950,9 @@ namespace Vendor.DriveServiceTool.xline
 
             translatedIntroduction = dictionary.Translate(introduction);
 			translatedTextId = dictionary.Translate(textId);
-            foreach (IDmObject subPara in Childs)
+            foreach (IDmObject child in Childs)
             {
-                (subPara as ICultureDictionaryClient).Translate(dictionary);
+                (child as ICultureDictionaryClient).Translate(dictionary);
             }
         }
 

@@ -258,13 +258,13 @@ namespace Vendor.DriveServiceTool.xline
                             DsSignalValueTypes valueType;
                             valueType = signal.ValueType;
 
-                            int i;
+                            int sampleCount;
                             // RecordSize is shared by all channels (sub-parameter 0).
                             // Convert.ToInt32 rounds the double and throws OverflowException
                             // outside the int range.
-                            i = Convert.ToInt32(RecordSize.DirectAsDouble);
+                            sampleCount = Convert.ToInt32(RecordSize.DirectAsDouble);
                             
-                            double[] values = new double[i];
+                            double[] values = new double[sampleCount];
 
                             //special case anouncement of begin
                             if (null != StartTransientRead)
@@ -281,20 +281,20 @@ namespace Vendor.DriveServiceTool.xline
                             // This rounds up to whole blocks. Example: 300 samples with blockSize
                             // 128 gives 2 blocks plus a remainder of 44, so 3 blocks. The last
                             // block reads only 44 values, because counter stops the inner loop.
-                            int block = i / blockSize;
-                            if (i % blockSize > 0)
+                            int blockCount = sampleCount / blockSize;
+                            if (sampleCount % blockSize > 0)
                             {
-                                block ++;
+                                blockCount ++;
                             }
                             int counter = 0;
-                            for (int j = 0; j < block; j++)
+                            for (int j = 0; j < blockCount; j++)
                             {
                                 //special case anouncement of progress
                                 if (null != ProgressTransientRead)
                                 {
                                     // Integer percentage from block indices. With 3 blocks it
                                     // reports 0, 33 and 66, and never 100.
-                                    ProgressTransientRead(j * 100 / block, this);
+                                    ProgressTransientRead(j * 100 / blockCount, this);
                                 }
                                 //special case anouncement of progress end
                                 RecBlock.DirectAsDouble = Convert.ToDouble(j);
@@ -303,7 +303,7 @@ namespace Vendor.DriveServiceTool.xline
                                 RecData.Update();
                             // z indexes within the current block (0..127), while counter and valueIndex
                             // run over the whole record.
-                            for (uint z = 0; (z < blockSize) && (counter < i); z++, counter++)
+                            for (uint z = 0; (z < blockSize) && (counter < sampleCount); z++, counter++)
                             {
                                 switch (valueType)
                                 {
