@@ -768,7 +768,7 @@ namespace Vendor.DriveServiceTool.xline
 						string key=rs.GetValueNames()[0];
 						command=rs.GetValue(key,command).ToString();
 					}
-					string projectFile = DriveServiceTool.Abstracts.BService.Instance.Directories.DirDocuments_Project + Path.DirectorySeparatorChar + DriveServiceTool.Abstracts.BService.Instance.Project.TextId + ".project";
+					string projectFile = BService.Instance.Directories.DirDocuments_Project + Path.DirectorySeparatorChar + BService.Instance.Project.TextId + ".project";
 					string commandLine = command.Replace("%1", projectFile);
 
 					// Splits the open command on quotes. The first non-blank piece, the
@@ -802,7 +802,7 @@ namespace Vendor.DriveServiceTool.xline
 									if(fi.Exists == false)
 									{
 										// copy from template:
-										FileInfo template = new FileInfo(DriveServiceTool.Abstracts.BService.Instance.Directories.DirFirm + Path.DirectorySeparatorChar + "template.project");
+										FileInfo template = new FileInfo(BService.Instance.Directories.DirFirm + Path.DirectorySeparatorChar + "template.project");
 										template.CopyTo(piece);
 									}
 								}

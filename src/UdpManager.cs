@@ -13,7 +13,7 @@ using Vendor.DriveServiceTool.Abstracts;
 namespace Vendor.DriveServiceTool.xline
 {
     [Serializable]
-	public class UdpManager : Vendor.DriveServiceTool.Abstracts.AComManager
+	public class UdpManager : AComManager
 	{
 		public const int UPA_SERVER_PORT=2317;
 		public const string DefaultIP = "192.168.39.5";
